@@ -53,6 +53,10 @@ internal sealed class GlyphGrid : Control
     private int _iconPx;
     private int _iconTop;
     private int _current = -1;
+    private int _dpi;
+
+    /// <summary>The DPI of this control's Graphics, read once: Mono has no Control.DeviceDpi.</summary>
+    public new int DeviceDpi { get { if (_dpi == 0) { using var g = CreateGraphics(); _dpi = (int)Math.Round(g.DpiX); } return _dpi; } }
     public event EventHandler? CurrentGroupChanged;
     public event EventHandler? VisibleGroupsChanged;
 

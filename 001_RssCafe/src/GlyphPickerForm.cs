@@ -13,7 +13,7 @@ internal sealed class GlyphPickerForm : Form
     /// </summary>
     private readonly GlyphGrid _grid = new() { Dock = DockStyle.Fill };
     private readonly ListBox _nav = new() { Dock = DockStyle.Fill, IntegralHeight = false, BorderStyle = BorderStyle.FixedSingle };
-    private readonly TextBox _search = new() { Dock = DockStyle.Fill, PlaceholderText = Loc.T("Glyphs.Search") };
+    private readonly TextBox _search = new() { Dock = DockStyle.Fill };
     private readonly Label _hint = new() { AutoSize = true, Anchor = AnchorStyles.Left, ForeColor = SystemColors.GrayText };
     /// <summary>
     /// DialogResult.None keeps this button from closing the dialog by itself, so Accept can set
@@ -100,7 +100,7 @@ internal sealed class GlyphPickerForm : Form
             footer.Controls.Add(cancel, 3, 0);
             // Alpha is forced to 255, so the chosen colour is always opaque. The scale is
             // DeviceDpi / 96, so at 144 DPI the drop-down draws at 1.5×.
-            _swatch.Click += (_, _) => new ColorPickerDropDown(SelectedColor, DeviceDpi / 96f, c =>
+            _swatch.Click += (_, _) => new ColorPickerDropDown(SelectedColor, _grid.DeviceDpi / 96f, c =>
             { SelectedColor = System.Drawing.Color.FromArgb(255, c); _swatch.Color = SelectedColor; })
                 .Show(_swatch, new Point(0, _swatch.Height + 2));
         }
@@ -146,8 +146,8 @@ internal sealed class GlyphPickerForm : Form
     private void ScrollToNav()
     {
         if (_nav.SelectedIndex < 0) return;
-        // TickCount64 counts milliseconds, so scroll-driven nav updates are ignored for 600 ms.
-        _navLockUntil = Environment.TickCount64 + 600;
+        // TickCount counts milliseconds, so scroll-driven nav updates are ignored for 600 ms.
+        _navLockUntil = unchecked(Environment.TickCount + 600);
         _grid.ScrollToGroup(_nav.SelectedIndex);
     }
 
@@ -172,7 +172,7 @@ internal sealed class GlyphPickerForm : Form
     // scroll so reading intermediate cells doesn't repoint the nav mid-glide.
     private void SyncNavToScroll()
     {
-        if (Environment.TickCount64 < _navLockUntil) return;
+        if (unchecked((int)_navLockUntil - Environment.TickCount) is > 0 and <= 600) return; // wrap-safe
         int g = _grid.CurrentGroup;
         // Setting the index is skipped when it is out of range or already current.
         if (g < 0 || g >= _nav.Items.Count || _nav.SelectedIndex == g) return;

@@ -45,8 +45,13 @@ internal sealed class HeaderFiller : NativeWindow
         if (Handle != IntPtr.Zero) ReleaseHandle();
         // Without a list handle the filler stays detached until Attach is called again.
         if (!list.IsHandleCreated) return;
-        var h = SendMessage(list.Handle, LvmGetHeader, IntPtr.Zero, IntPtr.Zero);
-        if (h != IntPtr.Zero) AssignHandle(h);
+        // Without user32 (Mono on Linux) there is no native header to attach to.
+        try
+        {
+            var h = SendMessage(list.Handle, LvmGetHeader, IntPtr.Zero, IntPtr.Zero);
+            if (h != IntPtr.Zero) AssignHandle(h);
+        }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { }
     }
 
     public void Detach() { if (Handle != IntPtr.Zero) ReleaseHandle(); }
@@ -58,7 +63,7 @@ internal sealed class HeaderFiller : NativeWindow
         if (m.Msg != WmPaint || Handle == IntPtr.Zero) return;
         // Paint must never throw; bail quietly on any GDI/handle error.
         try { Overpaint(); }
-        catch (Exception ex) when (ex is ExternalException or ArgumentException or InvalidOperationException) { }
+        catch (Exception ex) when (ex is ExternalException or ArgumentException or InvalidOperationException or DllNotFoundException or EntryPointNotFoundException) { }
     }
 
     private void Overpaint()

@@ -78,6 +78,11 @@ internal sealed class LightArticleView : ScrollableControl
         BuildFonts();
     }
 
+    private int _dpi;
+
+    /// <summary>The DPI of this control's Graphics, read once per DPI change: Mono has no Control.DeviceDpi.</summary>
+    private new int DeviceDpi { get { if (_dpi == 0) { using var g = CreateGraphics(); _dpi = (int)Math.Round(g.DpiX); } return _dpi; } }
+
     private int Pad => (int)Math.Round(12 * DeviceDpi / 96.0);
 
     /// <summary>Push the viewer's colours from the chrome side. The accent
@@ -124,6 +129,7 @@ internal sealed class LightArticleView : ScrollableControl
     protected override void OnDpiChangedAfterParent(EventArgs e)
     {
         base.OnDpiChangedAfterParent(e);
+        _dpi = 0;
         Relayout();
     }
 

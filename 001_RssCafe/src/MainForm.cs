@@ -106,9 +106,9 @@ internal sealed partial class MainForm : Form
         {
             if (dd == null) continue;
             dd.ImageScalingSize = new Size(px, px);
-            ApplyImagesTo(dd.Items, px);
+            UpdateMenuImages(dd.Items, px);
         }
-        ApplyImagesTo(_menu.Items, px);
+        UpdateMenuImages(_menu.Items, px);
     }
 
     void BuildMenu()

@@ -58,9 +58,9 @@ internal static class NativeTheme
             if (control is System.Windows.Forms.ListView)
             {
                 // Message 0x1036 is sent with wParam 1 and lParam 0 before the header is themed.
-                _ = SendMessage(control.Handle, 0x1036, 1, nint.Zero);
-                var header = SendMessage(control.Handle, LvmGetHeader, nint.Zero, nint.Zero);
-                if (header != nint.Zero)
+                _ = SendMessage(control.Handle, 0x1036, 1, IntPtr.Zero);
+                var header = SendMessage(control.Handle, LvmGetHeader, IntPtr.Zero, IntPtr.Zero);
+                if (header != IntPtr.Zero)
                 {
                     SetWindowTheme(header, dark ? "DarkMode_ItemsView" : null, null);
                 }
@@ -104,7 +104,7 @@ internal static class NativeTheme
             // the new colours show straight away.
             _ = SetWindowPos(
                 form.Handle,
-                nint.Zero,
+                IntPtr.Zero,
                 0,
                 0,
                 0,
@@ -160,7 +160,7 @@ internal static class NativeTheme
         {
             // With SND_NODEFAULT nothing plays when the alias is missing. The call is asynchronous
             // and returns at once.
-            return PlaySound("Notification.Default", nint.Zero, SndAsync | SndNoDefault | SndAlias);
+            return PlaySound("Notification.Default", IntPtr.Zero, SndAsync | SndNoDefault | SndAlias);
         }
         catch (System.Exception ex) when (ex is System.DllNotFoundException or System.EntryPointNotFoundException)
         {

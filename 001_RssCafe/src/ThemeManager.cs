@@ -113,7 +113,7 @@ internal static class ThemeManager
       }
 
       using var reader = new StreamReader(r);
-      string json = reader.ReadToEnd().Replace("@NOW@", ThemeFile.FormatTime(DateTime.Now), StringComparison.Ordinal);
+      string json = reader.ReadToEnd().Replace("@NOW@", ThemeFile.FormatTime(DateTime.Now));
       Directory.CreateDirectory(ThemesDir);
       var dst = Path.Combine(ThemesDir, "Example theme.json");
       // An existing file is kept untouched, yet the flag is still set below, so a user's edited

@@ -22,8 +22,15 @@ internal sealed class TrayIconFactory : IDisposable
     // destroyed underneath it.
     private IntPtr _previous;
 
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern bool DestroyIcon(IntPtr handle);
+    [DllImport("user32.dll", EntryPoint = "DestroyIcon", SetLastError = true)]
+    private static extern bool DestroyIconNative(IntPtr handle);
+
+    // Without user32 (Mono on Linux) there is no native icon to destroy.
+    private static bool DestroyIcon(IntPtr handle)
+    {
+        try { return DestroyIconNative(handle); }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { return false; }
+    }
 
     public Icon Create(int count)
     {

@@ -133,7 +133,7 @@ internal static class UpdateClient
         HttpResponseMessage response,
         CancellationToken ct)
     {
-        await using Stream input = await response.Content.ReadAsStreamAsync(ct);
+        using Stream input = await response.Content.ReadAsStreamAsync(ct);
         using MemoryStream buffer = new();
         byte[] chunk = new byte[16 * 1024];
         int read;
@@ -227,8 +227,8 @@ internal static class UpdateClient
                 UpdateProtocol.InstallerFileName(safe, named, "RSSCafe-Setup.exe"));
             long total = response.Content.Headers.ContentLength ?? 0;
 
-            await using (Stream input = await response.Content.ReadAsStreamAsync(ct))
-            await using (FileStream output = File.Create(path))
+            using (Stream input = await response.Content.ReadAsStreamAsync(ct))
+            using (FileStream output = File.Create(path))
             {
                 byte[] chunk = new byte[64 * 1024];
                 long done = 0;

@@ -1,0 +1,36 @@
+using RssCafe.Core;
+using Xunit;
+
+namespace RssCafe.Tests;
+
+public class MenuIconCatalogTests
+{
+    [Theory]
+    [InlineData("Menu.NewFeed")]
+    [InlineData("Item.Open")]
+    [InlineData("Tray.MarkAllRead")]
+    [InlineData("Menu.EnableFeed")]
+    public void ThemeKey_LeadsBackToTheMenuKeyAndItsGlyphIsInTheCatalogue(string menuKey)
+    {
+        Assert.True(MenuIconCatalog.TryGetGlyph(menuKey, out var cp));
+        Assert.StartsWith("Menu.", MenuIconCatalog.ThemeKey(menuKey));
+        Assert.Equal(menuKey, MenuIconCatalog.MenuKeyFromThemeKey(MenuIconCatalog.ThemeKey(menuKey)));
+        Assert.Contains(cp, GlyphCatalog.Codes.Values);
+    }
+
+    [Fact]
+    public void MenuKeyFromThemeKey_IsNullForOtherThemeKeys()
+    {
+        Assert.Null(MenuIconCatalog.MenuKeyFromThemeKey("Tool.Refresh"));
+        Assert.Null(MenuIconCatalog.MenuKeyFromThemeKey("Item.Open"));
+        Assert.False(MenuIconCatalog.TryGetGlyph("Menu.ShowPreview", out _));
+    }
+
+    [Fact]
+    public void GlyphCatalog_NamesEveryCodeInOneCategory()
+    {
+        var names = GlyphCatalog.Categories.SelectMany(c => c.Names).ToList();
+        Assert.Equal(names.Count, names.Distinct().Count());
+        Assert.Equal(GlyphCatalog.Codes.Count, names.Count);
+    }
+}
