@@ -160,7 +160,7 @@ internal static class ThemeManager
 
   /// <summary>Lookup by id, falling back to licht: never null.</summary>
   public static Theme Find(string? id) =>
-    Loaded.FirstOrDefault(t => string.Equals(t.Id, id, StringComparison.OrdinalIgnoreCase)) ?? Loaded.First(t => t.Id == "licht" || t.IsBuiltIn);
+    Loaded.FirstOrDefault(t => string.Equals(t.Id, id, StringComparison.OrdinalIgnoreCase)) ?? Loaded.FirstOrDefault(t => t.Id == "licht") ?? Loaded.First(t => t.IsBuiltIn);
 
   public static void Select(string? id) => Current = Find(id);
 
