@@ -90,7 +90,7 @@ internal sealed class ThemeEditorForm : Form
         // Items of different menus can share a text; those captions get their key added.
         foreach (var (key, caption) in menuRows)
             AddIconRow(key, menuRows.Count(r => r.Caption == caption) > 1 ? $"{caption} ({key})" : caption);
-        var scroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true };
+        var scroll = new ThemedScrollPanel { Dock = DockStyle.Fill, AutoScroll = true, Dark = ThemeManager.Current.IsDark };
         scroll.Controls.Add(_keys);
         var header = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, Padding = new Padding(0, 0, 0, 10) };
         header.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));

@@ -84,7 +84,7 @@ public static class UpdateProtocol
     }
 
     /// <summary>The bare file name to save the installer as: the last part of the server's name, else of the address's
-    /// path, else the fallback. Only a plain .exe or .msi file name is taken, so no path part or ".." gets through.</summary>
+    /// path, else the fallback. Only a plain .exe file name is taken, so no path part or ".." gets through.</summary>
     public static string InstallerFileName(string url, string? serverFileName, string fallback)
     {
         string? fromUrl = Uri.TryCreate(url, UriKind.Absolute, out var uri) ? Uri.UnescapeDataString(uri.AbsolutePath) : null;
@@ -98,9 +98,8 @@ public static class UpdateProtocol
         && name!.IndexOfAny([':', '*', '?', '"', '<', '>', '|']) < 0
         && !name.Any(char.IsControl)
         && !name.StartsWith(".", StringComparison.Ordinal)
-        && (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) || name.EndsWith(".msi", StringComparison.OrdinalIgnoreCase));
+        && name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>True when the file's first two bytes are those of a Windows program ("MZ") or of an MSI package (D0 CF).</summary>
-    public static bool LooksLikeExecutable(byte[] head) =>
-        head.Length >= 2 && ((head[0] == (byte)'M' && head[1] == (byte)'Z') || (head[0] == 0xD0 && head[1] == 0xCF));
+    /// <summary>True when the file's first two bytes are those of a Windows program ("MZ").</summary>
+    public static bool LooksLikeExecutable(byte[] head) => head.Length >= 2 && head[0] == (byte)'M' && head[1] == (byte)'Z';
 }

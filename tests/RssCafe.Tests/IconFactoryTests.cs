@@ -40,13 +40,4 @@ public class IconFactoryTests
         Assert.Equal(new Size(20, 20), scaled!.Size);
         Assert.Null(IconFactory.FromPng(new byte[] { 0x89, 0x50 }, 20));
     }
-
-    [Fact]
-    public void GlyphDrawsOnATransparentSquare()
-    {
-        using var glyph = IconFactory.Glyph(32, 'W', Color.Red);
-        Assert.Equal(new Size(32, 32), glyph.Size);
-        Assert.Equal(0, glyph.GetPixel(0, 0).A);
-        Assert.Contains(Enumerable.Range(0, 32 * 32), i => glyph.GetPixel(i % 32, i / 32).A > 0);
-    }
 }

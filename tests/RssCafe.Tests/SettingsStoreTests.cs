@@ -31,4 +31,13 @@ public class SettingsStoreTests
         Assert.Equal(new AppSettings().Language, loaded.Language);
         Assert.Equal(new AppSettings().RefreshMinutes, loaded.RefreshMinutes);
     }
+
+    [Fact]
+    public void UnreadableFileGivesDefaults()
+    {
+        var path = TempPath();
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, "{ \"Language\": \"en\", \"RefreshMinutes\": ");
+        Assert.Equal(new AppSettings().Language, SettingsStore.Load(path).Language);
+    }
 }

@@ -59,7 +59,7 @@ public class UpdateProtocolTests
         Assert.Equal(dir, Path.GetDirectoryName(Path.Combine(dir, name)));
         Assert.Equal("setup.exe", UpdateProtocol.InstallerFileName("https://updates.example/files/setup.exe", "..", "RSSCafe-Setup.exe"));
         Assert.Equal("RSSCafe-Setup.exe", UpdateProtocol.InstallerFileName("https://updates.example/download?id=3", "readme.txt", "RSSCafe-Setup.exe"));
-        Assert.Equal("RSSCafe 1.3.msi", UpdateProtocol.InstallerFileName("https://updates.example/RSSCafe%201.3.msi", null, "RSSCafe-Setup.exe"));
+        Assert.Equal("RSSCafe 1.3.exe", UpdateProtocol.InstallerFileName("https://updates.example/RSSCafe%201.3.exe", null, "RSSCafe-Setup.exe"));
     }
 
     [Fact]
