@@ -27,7 +27,7 @@ internal sealed class CleanupForm : Form
         FeedIds = _scopeSelected.Checked && _selected is not null ? FeedsOf(_selected.Id, _selected.IsFeed)
                 : _nodes.Where(n => n.IsFeed).Select(n => n.Id).ToList(),
         ReadMode = _read.Checked ? PurgeReadMode.Read : _unread.Checked ? PurgeReadMode.Unread : PurgeReadMode.Any,
-        BeforeUtc = _days.Value > 0 ? DateTime.UtcNow.AddDays(-(double)_days.Value) : null,
+        BeforeUtc = Days > 0 ? DateTime.UtcNow.AddDays(-(double)Days) : null,
         Terms = ItemFilters.Words(_words.Text),
     };
 
@@ -66,12 +66,17 @@ internal sealed class CleanupForm : Form
         foreach (var radio in new[] { _scopeSelected, _scopeAll, _read, _unread, _both })
             radio.CheckedChanged += (_, _) => { if (radio.Checked) Recount(); };
         _days.ValueChanged += (_, _) => Later();
+        // Typed digits count at once (Value only takes them in when the box is left).
+        _days.TextChanged += (_, _) => Later();
         _words.TextChanged += (_, _) => Later();
         _recount.Tick += (_, _) => Recount();
         FormClosed += (_, _) => _recount.Dispose();
         Recount();
         UiKit.Finish(this, root);
     }
+
+    // The typed days; reading Value while typing would make Mono drop the next keystroke's edit.
+    private decimal Days => decimal.TryParse(_days.Text, out var d) ? Math.Max(_days.Minimum, Math.Min(d, _days.Maximum)) : _days.Value;
 
     private void Later()
     {
@@ -83,6 +88,8 @@ internal sealed class CleanupForm : Form
     private void Recount()
     {
         _recount.Stop();
+        // A days box emptied while typing keeps the last count (reading Value would put the old number back).
+        if (_days.ContainsFocus && !decimal.TryParse(_days.Text, out _)) return;
         var n = _countMatching(Criteria);
         _count.Text = Loc.N("Cleanup.Count", n);
         _delete.Enabled = n > 0;

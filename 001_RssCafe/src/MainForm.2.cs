@@ -201,12 +201,13 @@ internal sealed partial class MainForm : Form
                 // Clearing the last attempt time lets the automatic fetch try this feed again at
                 // once instead of waiting out the 14 days.
                 _settings.FaviconTriedUtc.Remove(node.Id);
-                _ = FetchFaviconsAsyncSafe();
             }
         }
         var expanded = new HashSet<int>(ExpandedIds());
         if (dlg.ParentId is int p) expanded.Add(p);
         ReloadTree(node.Id, expanded, true);
+        // After the reload, so the fetch sees the node without its cleared icon.
+        if (dlg.IconChanged && !dlg.IconCustom && dlg.IconPng is null) _ = FetchFaviconsAsyncSafe();
 
         if (refetch)
         {

@@ -130,8 +130,8 @@ internal sealed partial class MainForm : Form
         finally { Cursor = Cursors.Default; }
 
         // The selection and the expanded folders are captured before reloading, so the tree looks
-        // the same apart from the updated counts.
-        ReloadTree(SelectedNodeId(), new HashSet<int>(ExpandedIds()));
+        // the same apart from the updated counts; the list is reloaded so deleted items leave it.
+        ReloadKeepingSelection();
         MessageBox.Show(this, Loc.N("Cleanup.Done", deleted), AppInfo.Name, MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 

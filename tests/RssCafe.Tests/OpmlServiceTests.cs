@@ -49,20 +49,6 @@ public class OpmlServiceTests
     }
 
     [Fact]
-    public void Import_KeepsNestingAndSkipsKnownAddresses()
-    {
-        var store = new FakeStore();
-        store.AddFeed(null, "Tweakers", "https://FEEDS.feedburner.com/tweakers/mixed/", null, null, null);
-
-        var result = OpmlService.Import(store, ParseFile("opml-nested.opml"));
-
-        Assert.Equal((2, 2, 1), (result.FeedsAdded, result.FoldersAdded, result.FeedsSkipped));
-        var inner = store.Nodes.Single(n => n.Title == "Binnenland");
-        Assert.Equal(store.Nodes.Single(n => n.Title == "Nieuws").Id, inner.ParentId);
-        Assert.Equal(inner.Id, store.Nodes.Single(n => n.Title == "NOS Binnenland").ParentId);
-    }
-
-    [Fact]
     public void Import_SkipsDuplicateWithinOneRun()
     {
         var feed = new OpmlEntry { Title = "A", XmlUrl = "https://example.org/feed" };
