@@ -176,6 +176,7 @@ internal sealed partial class MainForm : Form
         mHelp.DropDownItems.Add(Item("Menu.Documentation", (_, _) => Docs.Open(), Keys.F1));
         mHelp.DropDownItems.Add(Item("Menu.Website", (_, _) => BrowserLauncher.Open(AppInfo.WebsiteUrl)));
         mHelp.DropDownItems.Add(Item("Menu.CheckUpdates", (_, _) => ShowUpdates()));
+        mHelp.DropDownItems.Add(Item("Menu.WhatsNew", (_, _) => { using var dlg = new WhatsNewForm(true, null); dlg.ShowDialog(this); }));
         mHelp.DropDownItems.Add(new ToolStripSeparator());
         mHelp.DropDownItems.Add(Item("Menu.Debug", (_, _) => ShowDebug()));
         mHelp.DropDownItems.Add(Item("Menu.About", (_, _) => ShowAbout()));
