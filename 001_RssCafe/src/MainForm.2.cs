@@ -577,6 +577,7 @@ internal sealed partial class MainForm : Form
         var w = Math.Max(Measure("Tool.Refresh"), Measure("Tool.Stop")) + icon + S(14);
         _btnRefresh.AutoSize = false;
         _btnRefresh.Width = w;
+        _toolbar.PerformLayout(); // Mono does not lay the strip out again after a Width change
     }
 
     private void SetRefreshEnabled(bool enabled)

@@ -299,6 +299,9 @@ internal sealed partial class MainForm : Form
     {
         var px = S(24);
         _toolbar.ImageScalingSize = new Size(px, px);
+        // Mono sizes a horizontal strip to its set Height, not to its items (Windows ignores Height
+        // while AutoSize is on): leave room for the image above the text, or Mono drops the image.
+        _toolbar.Height = px + _toolbar.Font.Height + S(8);
         SetButtonImage(_btnNewFolder, IconFactory.ToolNewFolder(px));
         SetButtonImage(_btnNewFeed, IconFactory.ToolNewFeed(px));
         if (_btnMarkRead is not null) SetButtonImage(_btnMarkRead, IconFactory.ToolMarkRead(px));
