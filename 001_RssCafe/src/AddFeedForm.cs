@@ -45,7 +45,6 @@ internal sealed class AddFeedForm : Form
     private void Accept()
     {
         var url = _url.Text.Trim();
-        if (url.Length > 0 && !url.Contains("://")) url = "http://" + url;
         string? problem = null;
         if (url.Length == 0) problem = Loc.T("AddFeed.Empty");
         else if (_nodes.Any(n => n.IsFeed && UrlTools.NormalizeFeedUrl(n.XmlUrl) == UrlTools.NormalizeFeedUrl(url)))

@@ -1,5 +1,3 @@
-using System.IO;
-
 namespace RssCafe;
 
 /// <summary>The program's name, version, addresses and icon.</summary>

@@ -24,7 +24,7 @@ internal sealed class CleanupForm : Form
     /// <summary>What the chosen settings delete.</summary>
     public PurgeCriteria Criteria => new()
     {
-        FeedIds = _scopeSelected.Checked && _selected is not null ? FeedsOf(_selected.Id, _selected.IsFeed)
+        FeedIds = _scopeSelected.Checked && _selected is not null ? FeedsOf(_selected)
                 : _nodes.Where(n => n.IsFeed).Select(n => n.Id).ToList(),
         ReadMode = _read.Checked ? PurgeReadMode.Read : _unread.Checked ? PurgeReadMode.Unread : PurgeReadMode.Any,
         BeforeUtc = Days > 0 ? DateTime.UtcNow.AddDays(-(double)Days) : null,
@@ -96,15 +96,8 @@ internal sealed class CleanupForm : Form
     }
 
     // The feed itself, or every feed anywhere below a folder.
-    private List<int> FeedsOf(int id, bool isFeed)
-    {
-        if (isFeed) return [id];
-        var result = new List<int>();
-        foreach (var child in _nodes.Where(n => n.ParentId == id))
-            if (child.IsFeed) result.Add(child.Id);
-            else if (child.IsFolder) result.AddRange(FeedsOf(child.Id, false));
-        return result;
-    }
+    private List<int> FeedsOf(Node node) =>
+        node.IsFeed ? [node.Id] : MainForm.FeedsBelow(_nodes, node.Id).Select(n => n.Id).ToList();
 
     private static FlowLayoutPanel Group(FlowDirection direction, params Control[] controls)
     {

@@ -82,9 +82,8 @@ internal sealed partial class MainForm : Form
         };
         _statusAlert.Click += (_, _) => ShowErrors();
         _status.Items.AddRange(new ToolStripItem[] { _statusSpin, _statusText, _statusAlert });
+        // Spinner and alert images follow in ApplyDpi, which the constructor calls once everything is built.
         _spinTimer.Tick += (_, _) => SpinTick();
-        UpdateSpinner();
-        UpdateAlert();
     }
 
     void InitShell()
@@ -168,17 +167,15 @@ internal sealed partial class MainForm : Form
         Activate();
     }
 
-    /// <summary>Unread items of all enabled feeds.</summary>
-    int UnreadTotal()
-    {
-        var counts = _store.GetUnreadCounts();
-        return AllFeeds().Where(f => !f.Disabled).Sum(f => counts.TryGetValue(f.Id, out var c) ? c : 0);
-    }
+    /// <summary>Unread items of all enabled feeds, from counts per feed.</summary>
+    int UnreadTotal(IReadOnlyDictionary<int, int> counts) =>
+        AllFeeds().Where(f => !f.Disabled).Sum(f => counts.TryGetValue(f.Id, out var c) ? c : 0);
 
     void UpdateTrayIcon()
     {
         if (_tray is null) return;
-        var total = UnreadTotal();
+        // The same counts the tree shows: RefreshTreeCounts reads them just before calling this.
+        var total = UnreadTotal(_unread);
         _tray.Icon = _trayIcons.Create(total);
         var tip = Loc.N("Tray.Tip", total);
         // The tray tooltip takes at most 63 characters.
@@ -196,9 +193,7 @@ internal sealed partial class MainForm : Form
         menu.Items.Add(Item("Menu.RefreshAll", async (_, _) => await RefreshAsync(AllFeeds(), true)));
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add(Item("Menu.Exit", (_, _) => ExitApp()));
-        var px = S(16);
-        menu.ImageScalingSize = new Size(px, px);
-        UpdateMenuImages(menu.Items, px);
+        // Its images come from ApplyMenuImages, which both callers run after attaching the menu to the tray.
         return menu;
     }
 
@@ -260,7 +255,7 @@ internal sealed partial class MainForm : Form
     {
         var recent = _store.GetItemRows(AllFeeds().Where(f => !f.Disabled).Select(f => f.Id).ToList(), 200);
         var unread = recent.Where(r => !r.IsRead).ToList();
-        ShowPopup(unread.Count > 0 ? unread : recent.Take(6).ToList(), unread.Count > 0 ? UnreadTotal() : 0, MarkEverythingRead, OpenItem);
+        ShowPopup(unread.Count > 0 ? unread : recent.Take(6).ToList(), unread.Count > 0 ? UnreadTotal(_store.GetUnreadCounts()) : 0, MarkEverythingRead, OpenItem);
     }
 
     /// <summary>For the Settings dialog: a popup with a few of the newest items, or a sample line.</summary>

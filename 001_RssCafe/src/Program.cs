@@ -1,5 +1,3 @@
-using System.IO;
-
 namespace RssCafe;
 
 /// <summary>Entry point: finds the settings folder, loads settings, language and theme, and runs the main window.</summary>
@@ -24,7 +22,7 @@ internal static class Program
     internal static AppSettings Settings { get; private set; } = new();
 
     [STAThread]
-    private static void Main(string[] args)
+    private static void Main()
     {
         Directory.CreateDirectory(DataDir);
         Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);

@@ -18,15 +18,6 @@ internal sealed class ThemeEditorForm : Form
         "Tool.NewFolder", "Tool.NewFeed", "Tool.MarkRead", "Tool.Refresh", "Tool.Stop", "Tool.FiltersActive",
         "Status.Spin", "Status.Stop", "Status.Warning", "Tree.Folder", "Popup.MarkAll",
     ];
-    // The menu, context-menu and tray items; only those with a catalogue glyph get an icon row.
-    private static readonly string[] MenuKeys =
-    [
-        "Menu.ImportFeeds", "Menu.ExportFeeds", "Menu.Exit", "Menu.NewFolder", "Menu.NewFeed", "Menu.Rename", "Menu.Delete",
-        "Menu.Properties", "Menu.DisableFeed", "Menu.EnableFeed", "Menu.RefreshAll", "Menu.RefreshSelected", "Menu.MarkAllRead",
-        "Menu.UnreadOnly", "Menu.ShowPreview", "Menu.Themes", "Menu.Cleanup", "Menu.Settings", "Menu.Documentation", "Menu.Website",
-        "Menu.CheckUpdates", "Menu.Debug", "Menu.About", "Item.Open", "Item.ToggleRead", "Item.MarkRead", "Item.MarkUnread",
-        "Item.ToggleStar", "Tool.MarkMenuUnread", "Tool.SelectAll", "Filter.Reset", "Tray.Open", "Tray.Latest", "Tray.MarkAllRead",
-    ];
 
     private readonly AppSettings _settings;
     private readonly ListBox _themes = new() { Dock = DockStyle.Top, Height = 150, IntegralHeight = false };
@@ -85,8 +76,8 @@ internal sealed class ThemeEditorForm : Form
         AddSection("Themes.Icons");
         foreach (var key in IconKeys) AddIconRow(key, Loc.T("ThemeKey." + key));
         AddSection("Themes.MenuIcons");
-        var menuRows = MenuKeys.Where(k => MenuIconCatalog.TryGetGlyph(k, out _))
-            .Select(k => (Key: MenuIconCatalog.ThemeKey(k), Caption: Loc.T(k).Replace("&", ""))).GroupBy(r => r.Key).Select(g => g.First()).ToList();
+        // One row per menu, context-menu and tray item with a catalogue glyph.
+        var menuRows = MenuIconCatalog.Keys.Select(k => (Key: MenuIconCatalog.ThemeKey(k), Caption: Loc.T(k).Replace("&", ""))).ToList();
         // Items of different menus can share a text; those captions get their key added.
         foreach (var (key, caption) in menuRows)
             AddIconRow(key, menuRows.Count(r => r.Caption == caption) > 1 ? $"{caption} ({key})" : caption);

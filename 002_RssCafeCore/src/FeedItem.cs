@@ -30,5 +30,5 @@ public sealed class ItemRow
     public DateTime SortDateUtc { get; init; }
     public bool IsRead { get; set; }
     public string Author { get; init; } = "";
-    public bool IsStarred { get; init; }
+    public bool IsStarred { get; set; }
 }

@@ -43,6 +43,9 @@ public static class MenuIconCatalog
         ["Tray.MarkAllRead"] = 0xE8FB,      // Accept
     };
 
+    /// <summary>The text keys of the items that have an icon, in the order above.</summary>
+    public static IEnumerable<string> Keys => Glyphs.Keys;
+
     static readonly Dictionary<string, string> ByThemeKey = Glyphs.Keys.ToDictionary(ThemeKey, k => k, StringComparer.Ordinal);
 
     /// <summary>The theme icon key of a menu item's text key.</summary>
