@@ -33,12 +33,7 @@ internal sealed class AddFeedForm : Form
         UiKit.AddField(root, Loc.T("Feed.Folder"), _folder);
         UiKit.AddControl(root, _warning);
 
-        var ok = UiKit.MakeButton(Loc.T("Dialog.OK"));
-        var cancel = UiKit.MakeButton(Loc.T("Dialog.Cancel"), DialogResult.Cancel);
-        ok.Click += (_, _) => Accept();
-        UiKit.AddControl(root, UiKit.ButtonRow(cancel, ok));
-        AcceptButton = ok;
-        CancelButton = cancel;
+        UiKit.AddOkCancel(this, root, Accept);
         UiKit.Finish(this, root);
     }
 

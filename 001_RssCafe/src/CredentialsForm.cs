@@ -26,13 +26,8 @@ internal sealed class CredentialsForm : Form
         UiKit.AddField(root, Loc.T("Feed.User"), _user);
         UiKit.AddField(root, Loc.T("Feed.Password"), _password);
 
-        var ok = UiKit.MakeButton(Loc.T("Dialog.OK"));
-        var cancel = UiKit.MakeButton(Loc.T("Dialog.Cancel"), DialogResult.Cancel);
         // Without a user name there is nothing to log in with: the field gets the focus again.
-        ok.Click += (_, _) => { if (_user.Text.Trim().Length > 0) DialogResult = DialogResult.OK; else _user.Focus(); };
-        UiKit.AddControl(root, UiKit.ButtonRow(cancel, ok));
-        AcceptButton = ok;
-        CancelButton = cancel;
+        UiKit.AddOkCancel(this, root, () => { if (_user.Text.Trim().Length > 0) DialogResult = DialogResult.OK; else _user.Focus(); });
         UiKit.Finish(this, root);
         // With a known user name the password is what is missing.
         Shown += (_, _) => (_user.Text.Length > 0 ? _password : _user).Focus();

@@ -27,11 +27,7 @@ internal sealed class FeedChoiceForm : Form
         if (_list.Items.Count > 0) _list.Items[0].Selected = _list.Items[0].Focused = true;
         UiKit.AddField(root, Loc.T("FeedChoice.Prompt"), _list, 560);
 
-        var ok = UiKit.MakeButton(Loc.T("Dialog.OK"), DialogResult.OK);
-        var cancel = UiKit.MakeButton(Loc.T("Dialog.Cancel"), DialogResult.Cancel);
-        UiKit.AddControl(root, UiKit.ButtonRow(cancel, ok));
-        AcceptButton = ok;
-        CancelButton = cancel;
+        var ok = UiKit.AddOkCancel(this, root);
         // OK needs a selected feed, as does a double-click.
         _list.SelectedIndexChanged += (_, _) => ok.Enabled = _list.SelectedIndices.Count > 0;
         _list.DoubleClick += (_, _) => { if (_list.SelectedIndices.Count > 0) DialogResult = DialogResult.OK; };

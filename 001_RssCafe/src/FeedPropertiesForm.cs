@@ -99,13 +99,8 @@ internal sealed class FeedPropertiesForm : Form
         iconRow.Margin = new Padding(0, 0, 0, 4);
         UiKit.AddControl(root, _iconNote);
 
-        var ok = UiKit.MakeButton(Loc.T("Dialog.OK"));
-        var cancel = UiKit.MakeButton(Loc.T("Dialog.Cancel"), DialogResult.Cancel);
         // A feed needs an address: OK with an empty one puts the focus back there.
-        ok.Click += (_, _) => { if (FeedUrl.Length > 0) DialogResult = DialogResult.OK; else _url.Focus(); };
-        UiKit.AddControl(root, UiKit.ButtonRow(cancel, ok));
-        AcceptButton = ok;
-        CancelButton = cancel;
+        UiKit.AddOkCancel(this, root, () => { if (FeedUrl.Length > 0) DialogResult = DialogResult.OK; else _url.Focus(); });
         UiKit.Finish(this, root);
     }
 

@@ -16,11 +16,7 @@ internal sealed class PromptForm : Form
         _input.UseSystemPasswordChar = password;
         UiKit.AddField(root, prompt, _input);
 
-        var ok = UiKit.MakeButton(Loc.T("Dialog.OK"), DialogResult.OK);
-        var cancel = UiKit.MakeButton(Loc.T("Dialog.Cancel"), DialogResult.Cancel);
-        UiKit.AddControl(root, UiKit.ButtonRow(cancel, ok));
-        AcceptButton = ok;
-        CancelButton = cancel;
+        UiKit.AddOkCancel(this, root);
         UiKit.Finish(this, root);
         // The field gets the focus with its text selected, so typing replaces the old name.
         Shown += (_, _) => { _input.Focus(); _input.SelectAll(); };

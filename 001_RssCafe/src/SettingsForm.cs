@@ -88,12 +88,7 @@ internal sealed class SettingsForm : Form
 
         _tabs.SelectedIndex = Math.Max(0, Math.Min(tab, _tabs.TabCount - 1));
         UiKit.AddControl(root, _tabs);
-        var ok = UiKit.MakeButton(Loc.T("Dialog.OK"));
-        var cancel = UiKit.MakeButton(Loc.T("Dialog.Cancel"), DialogResult.Cancel);
-        ok.Click += (_, _) => Accept();
-        UiKit.AddControl(root, UiKit.ButtonRow(cancel, ok));
-        AcceptButton = ok;
-        CancelButton = cancel;
+        UiKit.AddOkCancel(this, root, Accept);
         // The pages are measured once the form has scaled its controls to the screen's DPI.
         Load += (_, _) => FitTabs();
         UiKit.Finish(this, root);

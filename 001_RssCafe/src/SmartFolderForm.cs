@@ -40,13 +40,8 @@ internal sealed class SmartFolderForm : Form
         clear.Click += (_, _) => { IconPng = null; IconChanged = true; ShowPng(_icon, null); };
         UiKit.AddField(root, Loc.T("Icon.Caption"), IconRow(_icon, glyph, clear));
 
-        var ok = UiKit.MakeButton(Loc.T("Dialog.OK"));
-        var cancel = UiKit.MakeButton(Loc.T("Dialog.Cancel"), DialogResult.Cancel);
         // An empty name is refused: the field gets the focus again.
-        ok.Click += (_, _) => { if (FolderName.Length > 0) DialogResult = DialogResult.OK; else _name.Focus(); };
-        UiKit.AddControl(root, UiKit.ButtonRow(cancel, ok));
-        AcceptButton = ok;
-        CancelButton = cancel;
+        UiKit.AddOkCancel(this, root, () => { if (FolderName.Length > 0) DialogResult = DialogResult.OK; else _name.Focus(); });
         UiKit.Finish(this, root);
     }
 

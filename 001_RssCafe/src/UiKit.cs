@@ -130,6 +130,20 @@ internal static class UiKit
         root.Controls.Add(input, 0, root.RowCount++);
     }
 
+    // OK and Cancel as the dialog's next row and its accept and cancel
+    // buttons. Without an accept handler OK closes the dialog with OK;
+    // with one, the handler decides by setting DialogResult itself.
+    public static Button AddOkCancel(Form form, TableLayoutPanel root, Action? accept = null)
+    {
+        Button ok = MakeButton(Loc.T("Dialog.OK"), accept is null ? DialogResult.OK : DialogResult.None);
+        Button cancel = MakeButton(Loc.T("Dialog.Cancel"), DialogResult.Cancel);
+        if (accept is not null) ok.Click += (_, _) => accept();
+        AddControl(root, ButtonRow(cancel, ok));
+        form.AcceptButton = ok;
+        form.CancelButton = cancel;
+        return ok;
+    }
+
     // A full-width control (e.g. a ButtonRow) as its own AutoSize row.
     public static void AddControl(TableLayoutPanel root, Control control)
     {
