@@ -13,7 +13,7 @@ internal sealed class AddFeedForm : Form
     // Holds the warning row once OK was refused; hidden (and so taking no room) until then.
     private readonly FlowLayoutPanel _warning = new() { AutoSize = true, Margin = Padding.Empty, Visible = false };
 
-    /// <summary>The address as typed, trimmed, with "http://" added when it names no scheme.</summary>
+    /// <summary>The address as typed, trimmed; discovery or the subscribing window adds a missing scheme.</summary>
     public string FeedUrl { get; private set; } = "";
 
     /// <summary>The name typed, trimmed; empty means the feed's own title is used.</summary>

@@ -146,8 +146,8 @@ internal sealed partial class MainForm : Form
         if (found.Count == 0)
         {
             _statusText.Text = Loc.T("Discover.NotFound");
-            // When discovery finds nothing, the typed address is still subscribed as given.
-            return url;
+            // When discovery finds nothing, the typed address is still subscribed, with http:// when it names no scheme.
+            return url.Contains("://") ? url : "http://" + url;
         }
         _statusText.Text = Loc.T("Status.Ready");
 
