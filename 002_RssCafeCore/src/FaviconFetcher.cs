@@ -10,9 +10,9 @@ namespace RssCafe.Core;
 /// </summary>
 public static class FaviconFetcher
 {
-    const int MaxIconBytes = 256 * 1024;
+    private const int MaxIconBytes = 256 * 1024;
     // Only the page's head is needed, so a long page is read no further than this.
-    const int MaxPageBytes = 1024 * 1024;
+    private const int MaxPageBytes = 1024 * 1024;
 
     private sealed record Reply(byte[] Body, string? MediaType, string? CharSet, Uri At);
 

@@ -18,7 +18,7 @@ public sealed class DiscoveredFeed
 /// </summary>
 public static class FeedDiscovery
 {
-    static readonly string[] FeedTypes = { "application/rss+xml", "application/atom+xml", "application/rdf+xml" };
+    private static readonly string[] FeedTypes = { "application/rss+xml", "application/atom+xml", "application/rdf+xml" };
 
     /// <summary>
     /// The feeds at <paramref name="url"/>; empty when there are none. An address without a scheme
@@ -33,12 +33,8 @@ public static class FeedDiscovery
         catch (HttpRequestException) { return await DiscoverAtAsync(http, HttpUri("http://" + text), ct).ConfigureAwait(false); }
     }
 
-    private static Uri HttpUri(string text)
-    {
-        var uri = new Uri(text, UriKind.Absolute);
-        return uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps
-            ? uri : throw new UriFormatException("Geen http- of https-adres: " + text);
-    }
+    private static Uri HttpUri(string text) =>
+        UrlTools.IsHttpUrl(text) ? new Uri(text, UriKind.Absolute) : throw new UriFormatException("Geen http- of https-adres: " + text);
 
     private static async Task<List<DiscoveredFeed>> DiscoverAtAsync(HttpClient http, Uri uri, CancellationToken ct)
     {

@@ -5,7 +5,7 @@ namespace RssCafe.Core;
 /// built-in themes use.</summary>
 public static class GlyphCatalog
 {
-    static readonly (string Category, (string Name, int Code)[] Glyphs)[] Groups =
+    private static readonly (string Category, (string Name, int Code)[] Glyphs)[] Groups =
     [
         ("Files",
         [

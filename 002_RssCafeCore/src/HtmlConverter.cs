@@ -12,11 +12,11 @@ namespace RssCafe.Core;
 /// </summary>
 public static class HtmlConverter
 {
-    static readonly HashSet<string> Dropped = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly HashSet<string> Dropped = new(StringComparer.OrdinalIgnoreCase)
         { "script", "style", "noscript", "iframe", "head", "template" };
 
     /// <summary>Elements that end the text before them and start a block of their own.</summary>
-    static readonly HashSet<string> BlockElements = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly HashSet<string> BlockElements = new(StringComparer.OrdinalIgnoreCase)
     {
         "p", "div", "section", "article", "header", "footer", "main", "aside", "nav", "address", "center",
         "figure", "figcaption", "details", "summary", "fieldset", "form", "table", "caption", "thead", "tbody",
@@ -24,7 +24,7 @@ public static class HtmlConverter
         "h1", "h2", "h3", "h4", "h5", "h6",
     };
 
-    static readonly Regex Spaces = new(@"\s+", RegexOptions.Compiled);
+    private static readonly Regex Spaces = new(@"\s+", RegexOptions.Compiled);
 
     /// <summary>The blocks of <paramref name="html"/>; relative addresses resolve against <paramref name="baseUrl"/>.</summary>
     public static List<HtmlBlock> ToBlocks(string? html, string? baseUrl)

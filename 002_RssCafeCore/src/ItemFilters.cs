@@ -8,7 +8,7 @@ namespace RssCafe.Core;
 /// </summary>
 public static class ItemFilters
 {
-    static readonly char[] Separators = { ',', ';', '\r', '\n' };
+    private static readonly char[] Separators = { ',', ';', '\r', '\n' };
 
     /// <summary>The words of a word list, trimmed, blanks left out.</summary>
     public static List<string> Words(string? list) =>

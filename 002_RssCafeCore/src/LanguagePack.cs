@@ -48,7 +48,7 @@ public sealed class LanguagePack
         return packs;
     }
 
-    static LanguagePack Read(string[] lines)
+    private static LanguagePack Read(string[] lines)
     {
         string? code = null, name = null;
         var strings = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -70,7 +70,7 @@ public sealed class LanguagePack
         return new LanguagePack(code!, name!, strings);
     }
 
-    static string Unescape(string text)
+    private static string Unescape(string text)
     {
         if (text.IndexOf('\\') < 0) return text;
         var sb = new StringBuilder(text.Length);

@@ -7,7 +7,7 @@ namespace RssCafe.Core;
 /// </summary>
 public static class MenuIconCatalog
 {
-    static readonly Dictionary<string, int> Glyphs = new(StringComparer.Ordinal)
+    private static readonly Dictionary<string, int> Glyphs = new(StringComparer.Ordinal)
     {
         ["Menu.ImportFeeds"] = 0xE8B5,      // Import
         ["Menu.ExportFeeds"] = 0xEDE1,      // Export
@@ -46,7 +46,7 @@ public static class MenuIconCatalog
     /// <summary>The text keys of the items that have an icon, in the order above.</summary>
     public static IEnumerable<string> Keys => Glyphs.Keys;
 
-    static readonly Dictionary<string, string> ByThemeKey = Glyphs.Keys.ToDictionary(ThemeKey, k => k, StringComparer.Ordinal);
+    private static readonly Dictionary<string, string> ByThemeKey = Glyphs.Keys.ToDictionary(ThemeKey, k => k, StringComparer.Ordinal);
 
     /// <summary>The theme icon key of a menu item's text key.</summary>
     public static string ThemeKey(string menuKey) =>

@@ -63,7 +63,7 @@ public static class OpmlService
         return ReadOutlines(body);
     }
 
-    static List<OpmlEntry> ReadOutlines(XElement parent) =>
+    private static List<OpmlEntry> ReadOutlines(XElement parent) =>
         parent.Elements().Where(e => e.Name.LocalName.Equals("outline", StringComparison.OrdinalIgnoreCase)).Select(e =>
         {
             var xmlUrl = Attr(e, "xmlUrl");
@@ -79,7 +79,7 @@ public static class OpmlService
         }).ToList();
 
     /// <summary>An attribute's trimmed value, matched without regard to case (exporters differ: xmlUrl, xmlurl, xmlURL); null when blank.</summary>
-    static string? Attr(XElement e, string name)
+    private static string? Attr(XElement e, string name)
     {
         var value = e.Attributes().FirstOrDefault(a => a.Name.LocalName.Equals(name, StringComparison.OrdinalIgnoreCase))?.Value.Trim();
         return string.IsNullOrEmpty(value) ? null : value;

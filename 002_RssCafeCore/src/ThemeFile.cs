@@ -21,7 +21,7 @@ namespace RssCafe.Core;
 /// </summary>
 public static class ThemeFile
 {
-    static readonly JsonDocumentOptions ReadOptions = new() { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip };
+    private static readonly JsonDocumentOptions ReadOptions = new() { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip };
 
     /// <summary>The theme in the text, or null with a readable <paramref name="error"/> for bad JSON, a missing name,
     /// or a value of the wrong kind (such as colour text that is not a colour).</summary>
@@ -85,9 +85,9 @@ public static class ThemeFile
         return null;
     }
 
-    static InvalidDataException Bad(string message) => new("Ongeldig thema: " + message + ".");
+    private static InvalidDataException Bad(string message) => new("Ongeldig thema: " + message + ".");
 
-    static IEnumerable<JsonProperty> Members(JsonElement root, string name)
+    private static IEnumerable<JsonProperty> Members(JsonElement root, string name)
     {
         if (!root.TryGetProperty(name, out var el) || el.ValueKind == JsonValueKind.Null) return [];
         if (el.ValueKind != JsonValueKind.Object) throw Bad($"\"{name}\" moet een object {{ … }} zijn");
@@ -95,7 +95,7 @@ public static class ThemeFile
     }
 
     /// <summary>The string at <paramref name="name"/> (or the element itself when null); null when absent.</summary>
-    static string? Text(JsonElement el, string? name, string where)
+    private static string? Text(JsonElement el, string? name, string where)
     {
         if (name != null && !el.TryGetProperty(name, out el)) return null;
         return el.ValueKind switch
@@ -106,7 +106,7 @@ public static class ThemeFile
         };
     }
 
-    static bool Flag(JsonElement el, string name, string where) =>
+    private static bool Flag(JsonElement el, string name, string where) =>
         el.TryGetProperty(name, out var v) ? v.ValueKind switch
         {
             JsonValueKind.True => true,
@@ -114,7 +114,7 @@ public static class ThemeFile
             _ => throw Bad($"\"{where}\" moet true of false zijn"),
         } : false;
 
-    static double Number(JsonElement el, string name, string where) =>
+    private static double Number(JsonElement el, string name, string where) =>
         el.TryGetProperty(name, out var v) ? v.ValueKind switch
         {
             JsonValueKind.Number => v.GetDouble(),

@@ -36,7 +36,7 @@ public static class UpdateProtocol
     public static string ChangelogUrl(string baseUrl, string progId, string versionId, bool beta, bool alpha, string language) =>
         Build(baseUrl, "changelog", progId, versionId, beta, alpha, language);
 
-    static string Build(string baseUrl, string path, string progId, string versionId, bool beta, bool alpha, string language) =>
+    private static string Build(string baseUrl, string path, string progId, string versionId, bool beta, bool alpha, string language) =>
         baseUrl.TrimEnd('/') + "/" + path
         + "?product=" + Uri.EscapeDataString(progId)
         + "&version=" + Uri.EscapeDataString(versionId)
@@ -79,8 +79,7 @@ public static class UpdateProtocol
     {
         if (string.IsNullOrWhiteSpace(url) || !Uri.TryCreate(baseUrl.TrimEnd('/') + "/", UriKind.Absolute, out var baseUri))
             return null;
-        return Uri.TryCreate(baseUri, url.Trim(), out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
-            ? uri.AbsoluteUri : null;
+        return Uri.TryCreate(baseUri, url.Trim(), out var uri) && UrlTools.IsHttpUrl(uri.AbsoluteUri) ? uri.AbsoluteUri : null;
     }
 
     /// <summary>The bare file name to save the installer as: the last part of the server's name, else of the address's
@@ -93,7 +92,7 @@ public static class UpdateProtocol
             .FirstOrDefault(IsInstallerName) ?? fallback;
     }
 
-    static bool IsInstallerName(string? name) =>
+    private static bool IsInstallerName(string? name) =>
         !string.IsNullOrWhiteSpace(name)
         && name!.IndexOfAny([':', '*', '?', '"', '<', '>', '|']) < 0
         && !name.Any(char.IsControl)
