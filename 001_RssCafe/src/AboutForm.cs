@@ -37,10 +37,7 @@ internal sealed class AboutForm : Form
         var website = new LinkLabel { Text = AppInfo.WebsiteUrl, AutoSize = true, Margin = new Padding(0) };
         website.LinkClicked += (_, _) => BrowserLauncher.Open(AppInfo.WebsiteUrl);
         UiKit.AddControl(root, website);
-        var ok = UiKit.MakeButton(Loc.T("Dialog.OK"), DialogResult.OK);
-        UiKit.AddControl(root, UiKit.ButtonRow(ok));
-        AcceptButton = ok;
-        CancelButton = ok;
+        UiKit.AddSingleButton(this, root, Loc.T("Dialog.OK"), DialogResult.OK);
         UiKit.Finish(this, root);
     }
 }

@@ -12,7 +12,7 @@ internal sealed class AppSettings
     public bool PopupOnNewItems { get; set; } = true;
 
     /// <summary>Where the popup appears, as on a numeric keypad: 7 8 9 at the top of the screen, 1 2 3 at the bottom.</summary>
-    public int PopupPosition { get; set; } = 3;
+    public int PopupPosition { get; set; } = 8;
 
     public int PopupSeconds { get; set; } = 12;
 

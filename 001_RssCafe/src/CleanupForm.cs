@@ -76,7 +76,7 @@ internal sealed class CleanupForm : Form
     }
 
     // The typed days; reading Value while typing would make Mono drop the next keystroke's edit.
-    private decimal Days => decimal.TryParse(_days.Text, out var d) ? Math.Max(_days.Minimum, Math.Min(d, _days.Maximum)) : _days.Value;
+    private decimal Days => UiKit.TypedValue(_days);
 
     private void Later()
     {

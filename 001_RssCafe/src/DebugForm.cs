@@ -13,7 +13,7 @@ internal sealed class DebugForm : Form
         var root = UiKit.NewRoot();
         var text = new TextBox
         {
-            Text = report.Replace("\r\n", "\n").Replace("\n", Environment.NewLine),
+            Text = UiKit.TextBoxLines(report),
             Multiline = true,
             ReadOnly = true,
             BackColor = SystemColors.Window,

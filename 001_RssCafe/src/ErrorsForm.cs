@@ -14,10 +14,7 @@ internal sealed class ErrorsForm : Form
         };
         UiKit.AddField(root, Loc.N("Errors.Header", errors.Count, at.ToString("g", Loc.Culture)), text, 560);
 
-        var close = UiKit.MakeButton(Loc.T("Dialog.Close"), DialogResult.Cancel);
-        UiKit.AddControl(root, UiKit.ButtonRow(close));
-        AcceptButton = close;
-        CancelButton = close;
+        var close = UiKit.AddSingleButton(this, root, Loc.T("Dialog.Close"), DialogResult.Cancel);
         UiKit.Finish(this, root);
         // The focus starts on Close, so the text is not shown all selected.
         Shown += (_, _) => close.Focus();

@@ -26,7 +26,7 @@ internal sealed class FeedPropertiesForm : Form
     public string AuthPassword => AuthUser.Length == 0 ? "" : _password.Text;
 
     /// <summary>Minutes between automatic refreshes; 0 uses the global interval.</summary>
-    public int RefreshMinutes => (int)_minutes.Value;
+    public int RefreshMinutes => (int)UiKit.TypedValue(_minutes);
     public bool NoPopup => _noPopup.Checked;
     public string? IgnoreWords => Blank(_ignore.Text);
     public string? StarWords => Blank(_star.Text);

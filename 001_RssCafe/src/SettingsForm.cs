@@ -1,5 +1,3 @@
-using RssCafe.Core;
-
 namespace RssCafe;
 
 /// <summary>
@@ -43,6 +41,9 @@ internal sealed class SettingsForm : Form
         foreach (var (_, name) in _languages) _language.Items.Add(name);
         _language.SelectedIndex = Math.Max(0, _languages.FindIndex(l => l.Code == settings.Language));
         UiKit.AddField(general, Loc.T("Settings.Language"), _language);
+        // Language packs that could not be read are named under the choice.
+        if (Loc.Problems.Count > 0)
+            UiKit.AddControl(general, UiKit.WarningRow(string.Join(Environment.NewLine, Loc.Problems), 380));
         AddNumber(general, "Settings.RefreshMinutes", _refreshMinutes, settings.RefreshMinutes);
         AddNumber(general, "Settings.CleanupDays", _cleanupDays, settings.CleanupDays);
         _startWithSystem.Checked = settings.StartWithWindows;
@@ -53,8 +54,9 @@ internal sealed class SettingsForm : Form
         _popupOnNew.Checked = settings.PopupOnNewItems;
         UiKit.AddControl(popups, _popupOnNew);
         foreach (var code in PositionCodes) _popupPosition.Items.Add(Loc.T("Settings.Position" + code));
+        // A code the list doesn't know shows the default position.
         var position = Array.IndexOf(PositionCodes, settings.PopupPosition);
-        _popupPosition.SelectedIndex = position >= 0 ? position : PositionCodes.Length - 1;
+        _popupPosition.SelectedIndex = position >= 0 ? position : Array.IndexOf(PositionCodes, new AppSettings().PopupPosition);
         UiKit.AddField(popups, Loc.T("Settings.PopupPosition"), _popupPosition);
         AddNumber(popups, "Settings.PopupSeconds", _popupSeconds, settings.PopupSeconds);
         var test = UiKit.MakeButton(Loc.T("Settings.TestPopup"));
@@ -134,7 +136,7 @@ internal sealed class SettingsForm : Form
     {
         _settings.PopupOnNewItems = _popupOnNew.Checked;
         _settings.PopupPosition = PositionCodes[_popupPosition.SelectedIndex];
-        _settings.PopupSeconds = (int)_popupSeconds.Value;
+        _settings.PopupSeconds = (int)UiKit.TypedValue(_popupSeconds);
     }
 
     // The test popup reads the settings when it opens, so the current choices are put in for the
@@ -150,17 +152,9 @@ internal sealed class SettingsForm : Form
     void Accept()
     {
         var url = _updateUrl.Text.Trim();
-        if (url.Length > 0 && !UrlTools.IsHttpUrl(url))
-        {
-            MessageBox.Show(this, Loc.T("Settings.BadUpdateUrl"), Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            _tabs.SelectedIndex = 3;
-            _updateUrl.Focus();
-            return;
-        }
-
         _settings.Language = _languages[_language.SelectedIndex].Code;
-        _settings.RefreshMinutes = (int)_refreshMinutes.Value;
-        _settings.CleanupDays = (int)_cleanupDays.Value;
+        _settings.RefreshMinutes = (int)UiKit.TypedValue(_refreshMinutes);
+        _settings.CleanupDays = (int)UiKit.TypedValue(_cleanupDays);
         _settings.StartWithWindows = _startWithSystem.Checked;
         ApplyPopup();
         _settings.ShowTrayIcon = _showTray.Checked;

@@ -270,7 +270,8 @@ internal sealed class ThemeEditorForm : Form
         _syncing = false;
         foreach (Control c in _problems.Controls.Cast<Control>().ToList()) c.Dispose();
         if (ThemeManager.Problems.Count > 0)
-            _problems.Controls.Add(UiKit.WarningRow(string.Join(Environment.NewLine, ThemeManager.Problems), 420));
+            // The text gets the panel's width less the warning icon (20 px and its 6 px margin).
+            _problems.Controls.Add(UiKit.WarningRow(string.Join(Environment.NewLine, ThemeManager.Problems), _problems.Parent!.DisplayRectangle.Width - 26));
         ShowTheme(ThemeManager.All.FirstOrDefault(t => string.Equals(t.Id, selectId, StringComparison.OrdinalIgnoreCase)) ?? ThemeManager.Current);
     }
 

@@ -144,6 +144,24 @@ internal static class UiKit
         return ok;
     }
 
+    // One button as the dialog's next row, both its accept and its cancel button.
+    public static Button AddSingleButton(Form form, TableLayoutPanel root, string text, DialogResult result)
+    {
+        Button button = MakeButton(text, result);
+        AddControl(root, ButtonRow(button));
+        form.AcceptButton = button;
+        form.CancelButton = button;
+        return button;
+    }
+
+    // A text with its line breaks as a multi-line TextBox shows them: CR LF only.
+    public static string TextBoxLines(string text) => text.Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
+
+    // The number typed in a number box, kept within its range. Mono's NumericUpDown leaves Value
+    // stale until it validates the text, so the text is read, and Value only when it holds no number.
+    public static decimal TypedValue(NumericUpDown box) =>
+        decimal.TryParse(box.Text, out var d) ? Math.Max(box.Minimum, Math.Min(d, box.Maximum)) : box.Value;
+
     // A full-width control (e.g. a ButtonRow) as its own AutoSize row.
     public static void AddControl(TableLayoutPanel root, Control control)
     {

@@ -106,15 +106,12 @@ internal sealed class UpdateForm : Form
             var changelog = await UpdateClient.ChangelogAsync(_settings, _cts.Token);
             // A newer check may have replaced the reply meanwhile.
             if (_reply != reply) return;
-            _changelog.Text = Lines(changelog.Failed || changelog.Reply.Kind == UpdateReplyKind.Error
+            _changelog.Text = UiKit.TextBoxLines(changelog.Failed || changelog.Reply.Kind == UpdateReplyKind.Error
                 ? Loc.T("Update.ChangelogFailed", changelog.Reply.Text.Trim())
                 : changelog.Reply.Text.Trim());
         }
         catch (OperationCanceledException) { /* closed */ }
     }
-
-    // A TextBox shows line breaks only as CR LF.
-    static string Lines(string text) => text.Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
 
     async void OpenSettings()
     {

@@ -17,10 +17,7 @@ internal sealed class WhatsNewForm : Form
             UiKit.AddControl(root, Paragraph(Loc.T("WhatsNew.Previous", previousVersion), FontStyle.Italic));
         UiKit.AddControl(root, Paragraph(Loc.T("WhatsNew.Text"), FontStyle.Regular));
         if (!fromMenu) UiKit.AddControl(root, _dontShow);
-        var ok = UiKit.MakeButton(Loc.T("Dialog.OK"), DialogResult.OK);
-        UiKit.AddControl(root, UiKit.ButtonRow(ok));
-        AcceptButton = ok;
-        CancelButton = ok;
+        UiKit.AddSingleButton(this, root, Loc.T("Dialog.OK"), DialogResult.OK);
         UiKit.Finish(this, root);
     }
 
