@@ -21,7 +21,7 @@ public sealed class LanguagePack
     public string Name { get; }
     public IReadOnlyDictionary<string, string> Strings { get; }
 
-    LanguagePack(string code, string name, IReadOnlyDictionary<string, string> strings) => (Code, Name, Strings) = (code, name, strings);
+    private LanguagePack(string code, string name, IReadOnlyDictionary<string, string> strings) => (Code, Name, Strings) = (code, name, strings);
 
     /// <summary>Every readable pack in the folders (missing folders are passed over), in file name order; a file without
     /// code or name, with a bad line, or with a code already loaded is skipped and named in <paramref name="problems"/>.</summary>
