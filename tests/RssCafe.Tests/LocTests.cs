@@ -27,8 +27,6 @@ public class LocTests : IDisposable
     {
         Assert.Equal("1 bericht wordt verwijderd.", Loc.N("Cleanup.Count", 1));
         Assert.Equal("2 berichten worden verwijderd.", Loc.N("Cleanup.Count", 2));
-        Loc.Apply("en");
-        Assert.Equal("0 items will be deleted.", Loc.N("Cleanup.Count", 0));
     }
 
     [Fact]

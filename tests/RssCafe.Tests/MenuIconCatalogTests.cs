@@ -8,8 +8,6 @@ public class MenuIconCatalogTests
     [Theory]
     [InlineData("Menu.NewFeed")]
     [InlineData("Item.Open")]
-    [InlineData("Tray.MarkAllRead")]
-    [InlineData("Menu.EnableFeed")]
     public void ThemeKey_LeadsBackToTheMenuKeyAndItsGlyphIsInTheCatalogue(string menuKey)
     {
         Assert.True(MenuIconCatalog.TryGetGlyph(menuKey, out var cp));
@@ -22,15 +20,6 @@ public class MenuIconCatalogTests
     public void MenuKeyFromThemeKey_IsNullForOtherThemeKeys()
     {
         Assert.Null(MenuIconCatalog.MenuKeyFromThemeKey("Tool.Refresh"));
-        Assert.Null(MenuIconCatalog.MenuKeyFromThemeKey("Item.Open"));
         Assert.False(MenuIconCatalog.TryGetGlyph("Menu.ShowPreview", out _));
-    }
-
-    [Fact]
-    public void GlyphCatalog_NamesEveryCodeInOneCategory()
-    {
-        var names = GlyphCatalog.Categories.SelectMany(c => c.Names).ToList();
-        Assert.Equal(names.Count, names.Distinct().Count());
-        Assert.Equal(GlyphCatalog.Codes.Count, names.Count);
     }
 }

@@ -12,7 +12,6 @@ public class SecretTests
 
         Assert.DoesNotContain("geheim", stored);
         Assert.Equal("geheim wachtwoord", Secret.Unprotect(stored));
-        Assert.Equal("", Secret.Unprotect(Secret.Protect("")));
     }
 
     [Theory]

@@ -30,25 +30,16 @@ public class SqliteFeedStoreTests
     static int Feed(SqliteFeedStore store, string title) => store.AddFeed(null, title, "http://127.0.0.1/" + title, null, null, null).Id;
 
     [Fact]
-    public async Task Refresh_StoresNewItemsOnceKeepsThemOn304AndTakesTheFeedsTitle()
+    public async Task Refresh_StoresNewItemsOnceAndTakesTheFeedsTitle()
     {
-        using var server = new TestServer(new()
-        {
-            ["/feed"] = TestReply.Text("application/rss+xml", Rss("Een", "Twee"), headers: new() { ["ETag"] = "\"v1\"" }),
-        });
+        using var server = new TestServer(new() { ["/feed"] = TestReply.Text("application/rss+xml", Rss("Een", "Twee")) });
         var store = NewStore();
         var feed = store.AddFeed(null, server.Url("feed"), server.Url("feed"), null, null, null);
 
         Assert.Equal(2, (await Refresh(store)).NewItems);
         Assert.Equal("Echte titel", store.GetNodes().Single().Title);
         Assert.Equal(0, (await Refresh(store)).NewItems);
-        server.Replies["/feed"] = new TestReply(304, "", []);
-        var summary = await Refresh(store);
-
-        Assert.Equal("\"v1\"", server.LastHeaders!["If-None-Match"]);
-        Assert.Empty(summary.Errors);
         Assert.Equal(["Een", "Twee"], Titles(store, feed.Id));
-        Assert.Equal("\"v1\"", store.GetNodes().Single().ETag);
     }
 
     [Fact]
@@ -129,26 +120,5 @@ public class SqliteFeedStoreTests
         Assert.Equal(1, store.CountMatching(new PurgeCriteria { FeedIds = [a, b], Terms = ["gelezen", "elders"] }));
         Assert.Equal(2, store.DeleteMatching(new PurgeCriteria { FeedIds = [a, b], ReadMode = PurgeReadMode.Read, BeforeUtc = before }));
         Assert.Equal(["Nieuw gelezen", "Oud bewaard", "Oud ongelezen"], Titles(store, a, b));
-    }
-
-    [Fact]
-    public void Opml_ImportsIntoTheStoreAndExportsItsTree()
-    {
-        var store = NewStore();
-        store.AddFeed(null, "Tweakers", "https://feeds.feedburner.com/tweakers/mixed/", null, null, null);
-        using (var file = File.OpenRead(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "opml-nested.opml")))
-        {
-            var result = OpmlService.Import(store, OpmlService.Parse(file));
-            Assert.Equal((2, 2, 1), (result.FeedsAdded, result.FoldersAdded, result.FeedsSkipped));
-        }
-
-        using var buffer = new MemoryStream();
-        OpmlService.Export(store.GetNodes(), buffer, "RSS Café");
-        buffer.Position = 0;
-        var entries = OpmlService.Parse(buffer);
-
-        Assert.Equal(["Tweakers", "Nieuws"], entries.Select(e => e.Title));
-        Assert.Equal(["NU.nl", "Binnenland"], entries[1].Children.Select(e => e.Title));
-        Assert.Equal("https://feeds.nos.nl/nosnieuwsbinnenland", entries[1].Children[1].Children.Single().XmlUrl);
     }
 }

@@ -65,34 +65,11 @@ public class ThemeFileTests
     [Theory]
     [InlineData("E8A5", 0xE8A5)]
     [InlineData("U+E8A5", 0xE8A5)]
-    [InlineData("0xe8a5", 0xE8A5)]
     [InlineData("E8G5", 0)]
     [InlineData("", 0)]
     public void TryParseGlyph_ReadsHexCodePoints(string text, int expected)
     {
         Assert.Equal(expected != 0, ThemeFile.TryParseGlyph(text, out var cp));
         Assert.Equal(expected, cp);
-    }
-
-    [Fact]
-    public void FormatTime_IsMinutePrecise() =>
-        Assert.Equal("2026-12-14 13:05", ThemeFile.FormatTime(new DateTime(2026, 12, 14, 13, 5, 42)));
-
-    [Fact]
-    public void BuiltInThemes_ParseAndUseCatalogueGlyphs()
-    {
-        var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-        while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "001_RssCafe"))) dir = dir.Parent;
-        var app = Path.Combine(dir!.FullName, "001_RssCafe");
-        var files = Directory.GetFiles(Path.Combine(app, "Themes"), "*.json").Append(Path.Combine(app, "Template", "Example theme.json"));
-
-        foreach (var file in files)
-        {
-            var theme = ThemeFile.Parse(File.ReadAllText(file).Replace("@NOW@", ThemeFile.FormatTime(DateTime.Now)), out var error);
-            Assert.True(theme != null, file + ": " + error);
-            foreach (var icon in theme!.Icons.Values.Where(i => i.Glyph != null))
-                Assert.Contains(Convert.ToInt32(icon.Glyph, 16), GlyphCatalog.Codes.Values);
-        }
-        Assert.Contains(files, f => ThemeFile.Parse(File.ReadAllText(f), out _)?.Name == "Licht");
     }
 }

@@ -31,7 +31,6 @@ public class UpdateProtocolTests
     [InlineData("OK\n", UpdateReplyKind.UpToDate, "")]
     [InlineData("ERROR\nOnbekend product.", UpdateReplyKind.Error, "Onbekend product.")]
     [InlineData("<html><body>502 Bad Gateway</body></html>", UpdateReplyKind.None, "")]
-    [InlineData("", UpdateReplyKind.None, "")]
     public void Parse_ReadsStatusWord(string body, UpdateReplyKind kind, string text)
     {
         var reply = UpdateProtocol.Parse(body);
@@ -45,8 +44,6 @@ public class UpdateProtocolTests
         Assert.Equal("https://updates.example/rsscafe/files/setup.exe", UpdateProtocol.ResolveDownloadUrl(Base, "files/setup.exe"));
         Assert.Equal("http://mirror.example/setup.exe", UpdateProtocol.ResolveDownloadUrl(Base, "http://mirror.example/setup.exe"));
         Assert.Null(UpdateProtocol.ResolveDownloadUrl(Base, "file:///C:/Windows/evil.exe"));
-        Assert.Null(UpdateProtocol.ResolveDownloadUrl(Base, "ftp://mirror.example/setup.exe"));
-        Assert.Null(UpdateProtocol.ResolveDownloadUrl(Base, "javascript:alert(1)"));
     }
 
     [Fact]

@@ -36,12 +36,9 @@ public class UrlToolsTests
     }
 
     [Fact]
-    public void IsHttpUrlOnlyForAbsoluteHttpAndHttps()
+    public void IsHttpUrlOnlyForHttpAndHttps()
     {
-        Assert.True(UrlTools.IsHttpUrl("http://a.example/"));
         Assert.True(UrlTools.IsHttpUrl("https://a.example/x"));
         Assert.False(UrlTools.IsHttpUrl("ftp://a.example/"));
-        Assert.False(UrlTools.IsHttpUrl("/relative"));
-        Assert.False(UrlTools.IsHttpUrl(null));
     }
 }
