@@ -23,11 +23,7 @@ public sealed class TestServer : IDisposable
     public TestServer(Dictionary<string, TestReply> replies)
     {
         Replies = replies;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        BaseUrl = "http://127.0.0.1:" + port + "/";
+        BaseUrl = "http://127.0.0.1:" + FreePort() + "/";
         _listener.Prefixes.Add(BaseUrl);
         _listener.Start();
         _ = Task.Run(ServeAsync);
@@ -44,6 +40,16 @@ public sealed class TestServer : IDisposable
 
     /// <summary>The paths asked, in order.</summary>
     public List<string> Requests { get; } = [];
+
+    /// <summary>A port on 127.0.0.1 that nothing listens on now.</summary>
+    internal static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
 
     public string Url(string path) => BaseUrl + path.TrimStart('/');
 

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using RssCafe.Core;
 using Xunit;
 using Stub = UpdateServer.UpdateServer;
@@ -14,11 +12,7 @@ public class UpdateClientTests
     /// <summary>Runs the check against a stub server offering <paramref name="latest"/>, then <paramref name="more"/>.</summary>
     static async Task<UpdateOutcome> CheckAgainst(string latest, Func<UpdateOutcome, Task>? more = null)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var server = new Stub(port, AppInfo.ProgId, latest, "stable", DataFile("update-changelog.txt"), DataFile("update-setup.exe"));
+        using var server = new Stub(TestServer.FreePort(), AppInfo.ProgId, latest, "stable", DataFile("update-changelog.txt"), DataFile("update-setup.exe"));
         server.Start();
         var saved = Program.Settings.UpdateBaseUrl;
         Program.Settings.UpdateBaseUrl = server.BaseUrl;
