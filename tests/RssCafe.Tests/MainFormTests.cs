@@ -1,38 +1,142 @@
 using System.Reflection;
 using System.Windows.Forms;
+using RssCafe.Core;
 using Xunit;
 
 namespace RssCafe.Tests;
 
+/// <summary>The jobs as the main window joins them, on the data folder's store; a modal dialog is answered once it shows.</summary>
 [Collection("App")]
 public class MainFormTests
 {
-    static T Field<T>(MainForm form, string name) =>
-        (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form);
+    const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+    readonly SqliteFeedStore _store = new(Path.Combine(Program.DataDir, "feeds.db"));
 
-    [Fact]
-    public void FirstShowLoadsTheStoredTreeAndTheFolderItems()
+    // Every test starts from an empty store.
+    public MainFormTests()
     {
-        var store = new SqliteFeedStore(Path.Combine(Program.DataDir, "feeds.db"));
-        var folder = store.AddFolder(null, "Nieuws");
-        var feed = store.AddFeed(folder.Id, "Lokaal", "http://127.0.0.1:9/feed", null, null, null);
-        store.AddItems(feed.Id, [new() { Guid = "1", Title = "Eerste bericht", ReceivedUtc = DateTime.UtcNow }]);
-        var settings = new AppSettings { ShowWhatsNew = false, ExampleThemeWritten = true, CheckUpdatesOnStartup = false, ShowTrayIcon = false };
-        settings.FaviconTriedUtc[feed.Id] = DateTime.UtcNow;
+        foreach (var node in _store.GetNodes().Where(n => n.ParentId == null)) _store.DeleteNode(node.Id);
+    }
 
-        using var form = new MainForm(settings);
-        var tree = Field<TreeView>(form, "_tree");
-        form.Show();
-        for (var wait = DateTime.UtcNow.AddSeconds(10); tree.Nodes.Count == 0 && DateTime.UtcNow < wait;)
+    static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, Private)!.GetValue(owner);
+
+    static object? Call(MainForm form, string name, params object[] args) => typeof(MainForm).GetMethod(name, Private)!.Invoke(form, args);
+
+    static void WaitFor(Func<bool> done)
+    {
+        for (var wait = DateTime.UtcNow.AddSeconds(15); !done() && DateTime.UtcNow < wait;)
         {
             Application.DoEvents();
             Thread.Sleep(20);
         }
+    }
+
+    static void Wait(object? task) => WaitFor(() => ((Task)task!).IsCompleted);
+
+    static string Rss(params string[] titles) =>
+        "<rss version=\"2.0\"><channel><title>Echte titel</title>" +
+        string.Concat(titles.Select(t => $"<item><title>{t}</title><guid>{t}</guid></item>")) + "</channel></rss>";
+
+    static TestReply Feed(params string[] titles) => TestReply.Text("application/rss+xml", Rss(titles));
+
+    /// <summary>The main window as first shown, its stored tree loaded; no popups unless asked for.</summary>
+    static MainForm Open(bool popups = false)
+    {
+        var form = new MainForm(new AppSettings
+        {
+            ShowWhatsNew = false, ExampleThemeWritten = true, CheckUpdatesOnStartup = false, ShowTrayIcon = false, PopupOnNewItems = popups,
+        });
+        form.Show();
+        WaitFor(() => Field<TreeView>(form, "_tree").Nodes.Count > 0);
+        return form;
+    }
+
+    /// <summary>Answers the next dialog of type <typeparamref name="T"/> once it is shown (ShowDialog blocks until then).</summary>
+    static void Answer<T>(Action<T> answer) where T : Form
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible) is not { } dialog) return;
+            timer.Dispose();
+            answer(dialog);
+        };
+        timer.Start();
+    }
+
+    static void Ok(Form dialog) => ((Button)dialog.AcceptButton).PerformClick();
+
+    static List<string> Listed(MainForm form) => Field<List<ItemRow>>(form, "_rows").Select(r => r.Title).ToList();
+
+    [Fact]
+    public void FirstShowLoadsTheStoredTreeAndTheFolderItems()
+    {
+        var folder = _store.AddFolder(null, "Nieuws");
+        var feed = _store.AddFeed(folder.Id, "Lokaal", "http://127.0.0.1:9/feed", null, null, null);
+        _store.AddItems(feed.Id, [new() { Guid = "1", Title = "Eerste bericht", ReceivedUtc = DateTime.UtcNow }]);
+
+        using var form = Open();
+        var tree = Field<TreeView>(form, "_tree");
 
         var top = Assert.Single(tree.Nodes.Cast<TreeNode>());
         Assert.Equal(("Nieuws (1)", "Lokaal (1)"), (top.Text, Assert.Single(top.Nodes.Cast<TreeNode>()).Text));
         Assert.Same(top, tree.SelectedNode);
         Assert.Contains("Eerste bericht", Field<ListView>(form, "_list").Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text));
+        form.Close();
+    }
+
+    [Fact]
+    public void NewFeedRefusesADuplicateThenSubscribesToTheSitesFeedAndRefreshesIt()
+    {
+        using var server = new TestServer(new()
+        {
+            ["/"] = TestReply.Text("text/html", "<html><head><link rel=\"alternate\" type=\"application/rss+xml\" href=\"/feed.xml\"></head></html>"),
+            ["/feed.xml"] = Feed("Eerste"),
+        });
+        _store.AddFeed(null, "Al geabonneerd", server.Url("oud"), null, null, null);
+        using var form = Open();
+        var refused = false;
+        Answer<AddFeedForm>(dialog =>
+        {
+            var url = Field<TextBox>(dialog, "_url");
+            url.Text = server.Url("oud/").Replace("http://", "");
+            Ok(dialog);
+            refused = dialog.Visible && Field<FlowLayoutPanel>(dialog, "_warning").Visible;
+            url.Text = server.BaseUrl;
+            Ok(dialog);
+        });
+
+        Call(form, "NewFeed");
+        WaitFor(() => _store.GetNodes().Any(n => n.Title == "Echte titel"));
+
+        Assert.True(refused);
+        var feed = _store.GetNodes().Single(n => n.Title == "Echte titel");
+        Assert.Equal(server.Url("feed.xml"), feed.XmlUrl);
+        Assert.Equal(["Eerste"], _store.GetItemRows([feed.Id], 10).Select(r => r.Title));
+        form.Close();
+    }
+
+    [Fact]
+    public void NewFeedStoresAnAddressWithoutSchemeThatDiscoveryCantPlaceAsFetchable()
+    {
+        using var server = new TestServer([]);
+        _store.AddFeed(null, "Ander", server.Url("ander"), null, null, null);
+        using var form = Open();
+        Answer<AddFeedForm>(dialog =>
+        {
+            Field<TextBox>(dialog, "_url").Text = server.Url("later").Replace("http://", "");
+            Ok(dialog);
+        });
+
+        // The site has no feed yet: discovery finds nothing and the first refresh fails.
+        Call(form, "NewFeed");
+        WaitFor(() => _store.GetNodes().Count == 2 && !Field<bool>(form, "_refreshing"));
+        server.Replies["/later"] = Feed("Eindelijk");
+        Wait(Call(form, "RefreshAsync", Field<List<Node>>(form, "_nodes"), true));
+
+        var feed = _store.GetNodes().Single(n => n.Title == "Echte titel");
+        Assert.Equal(server.Url("later"), feed.XmlUrl);
+        Assert.Equal(["Eindelijk"], _store.GetItemRows([feed.Id], 10).Select(r => r.Title));
         form.Close();
     }
 }
