@@ -31,8 +31,6 @@ public class MainFormTests
         }
     }
 
-    static void Wait(object? task) => WaitFor(() => ((Task)task!).IsCompleted);
-
     static string Rss(params string[] titles) =>
         "<rss version=\"2.0\"><channel><title>Echte titel</title>" +
         string.Concat(titles.Select(t => $"<item><title>{t}</title><guid>{t}</guid></item>")) + "</channel></rss>";
@@ -66,7 +64,25 @@ public class MainFormTests
 
     static void Ok(Form dialog) => ((Button)dialog.AcceptButton).PerformClick();
 
-    static List<string> Listed(MainForm form) => Field<List<ItemRow>>(form, "_rows").Select(r => r.Title).ToList();
+    static bool Idle(MainForm form) => !Field<bool>(form, "_refreshing");
+
+    /// <summary>Feeds > Refresh all (F5), waited for.</summary>
+    static void RefreshAll(MainForm form)
+    {
+        Field<ToolStripMenuItem>(form, "_miRefreshAll").PerformClick();
+        WaitFor(() => Idle(form));
+    }
+
+    /// <summary>The titles in the item list, top to bottom.</summary>
+    static List<string> Listed(MainForm form)
+    {
+        var list = Field<ListView>(form, "_list");
+        var title = list.Columns.Cast<ColumnHeader>().First(c => (int)c.Tag == 1).Index;
+        return list.Items.Cast<ListViewItem>().Select(i => i.SubItems[title].Text).ToList();
+    }
+
+    static FeedItem Item(string title, int daysAgo, bool starred = false) =>
+        new() { Guid = title, Title = title, ReceivedUtc = DateTime.UtcNow.AddDays(-daysAgo), IsStarred = starred };
 
     [Fact]
     public void FirstShowLoadsTheStoredTreeAndTheFolderItems()
@@ -107,7 +123,7 @@ public class MainFormTests
         });
 
         Call(form, "NewFeed");
-        WaitFor(() => _store.GetNodes().Any(n => n.Title == "Echte titel"));
+        WaitFor(() => _store.GetNodes().Any(n => n.Title == "Echte titel") && Idle(form));
 
         Assert.True(refused);
         var feed = _store.GetNodes().Single(n => n.Title == "Echte titel");
@@ -130,13 +146,14 @@ public class MainFormTests
 
         // The site has no feed yet: discovery finds nothing and the first refresh fails.
         Call(form, "NewFeed");
-        WaitFor(() => _store.GetNodes().Count == 2 && !Field<bool>(form, "_refreshing"));
+        WaitFor(() => _store.GetNodes().Count == 2 && Idle(form));
         server.Replies["/later"] = Feed("Eindelijk");
-        Wait(Call(form, "RefreshAsync", Field<List<Node>>(form, "_nodes"), true));
+        RefreshAll(form);
 
         var feed = _store.GetNodes().Single(n => n.Title == "Echte titel");
         Assert.Equal(server.Url("later"), feed.XmlUrl);
         Assert.Equal(["Eindelijk"], _store.GetItemRows([feed.Id], 10).Select(r => r.Title));
         form.Close();
     }
+
 }
