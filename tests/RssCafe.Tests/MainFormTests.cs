@@ -155,5 +155,42 @@ public class MainFormTests
         Assert.Equal(["Eindelijk"], _store.GetItemRows([feed.Id], 10).Select(r => r.Title));
         form.Close();
     }
+    [Fact]
+    public void PropertiesAreStoredAndRefetchedWithTheLoginAndADisabledFeedIsLeftOutOfRefresh()
+    {
+        using var server = new TestServer(new() { ["/feed"] = Feed("Sportnieuws", "Weerbericht", "Beurs") });
+        var folder = _store.AddFolder(null, "Map");
+        _store.AddFeed(null, "Lokaal", server.Url("feed"), null, null, null);
+        using var form = Open();
+        var tree = Field<TreeView>(form, "_tree");
+        tree.SelectedNode = tree.Nodes.Cast<TreeNode>().Single(t => ((Node)t.Tag).IsFeed);
+        Answer<FeedPropertiesForm>(dialog =>
+        {
+            Field<ComboBox>(dialog, "_folder").SelectedIndex = 1;
+            Field<NumericUpDown>(dialog, "_minutes").Value = 30;
+            Field<CheckBox>(dialog, "_noPopup").Checked = true;
+            Field<TextBox>(dialog, "_ignore").Text = "sport";
+            Field<TextBox>(dialog, "_star").Text = "weer";
+            Field<TextBox>(dialog, "_user").Text = "anna";
+            Field<TextBox>(dialog, "_password").Text = "geheim";
+            Ok(dialog);
+        });
 
+        // A new login refetches the feed at once.
+        Call(form, "ShowProperties");
+        WaitFor(() => _store.GetNodes().Single(n => n.IsFeed).LastFetchedUtc != null && Idle(form));
+        var feed = _store.GetNodes().Single(n => n.IsFeed);
+        Assert.Equal((folder.Id, 30, true, "sport", "weer", "anna", "geheim"),
+            (feed.ParentId, feed.RefreshMinutes, feed.NoPopup, feed.IgnoreWords, feed.StarWords, feed.AuthUser, feed.AuthPassword));
+        Assert.StartsWith("Basic ", server.LastHeaders!["Authorization"]);
+        Assert.Equal(["Beurs", "Weerbericht"], Listed(form).OrderBy(t => t));
+
+        // Feeds > Disable feed: the next refresh doesn't ask for it.
+        Field<ToolStripMenuItem>(form, "_miDisable").PerformClick();
+        server.Replies["/feed"] = Feed("Nieuw");
+        RefreshAll(form);
+        Assert.True(_store.GetNodes().Single(n => n.IsFeed).Disabled);
+        Assert.DoesNotContain("Nieuw", _store.GetItemRows([feed.Id], 10).Select(r => r.Title));
+        form.Close();
+    }
 }
