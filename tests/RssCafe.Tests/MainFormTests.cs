@@ -193,4 +193,29 @@ public class MainFormTests
         Assert.DoesNotContain("Nieuw", _store.GetItemRows([feed.Id], 10).Select(r => r.Title));
         form.Close();
     }
+    [Fact]
+    public void FiltersListTheReadStarredAndRecentItems()
+    {
+        var feed = _store.AddFeed(null, "Lokaal", "http://127.0.0.1:9/feed", null, null, null);
+        _store.AddItems(feed.Id, [Item("Vandaag", 0), Item("Deze week", 3), Item("Vorige maand", 20, starred: true)]);
+        _store.SetRead(_store.GetItemRows([feed.Id], 10).Single(r => r.Title == "Vandaag").Id, true);
+        using var form = Open();
+        void Click(string item) => Field<ToolStripMenuItem>(form, item).PerformClick();
+
+        Click("_miUnreadOnly");
+        Assert.Equal(["Deze week", "Vorige maand"], Listed(form));
+        Assert.True(Field<ToolStripMenuItem>(form, "_miFilterUnread").Checked);
+        Click("_miFilterRead");
+        Assert.Equal(["Vandaag"], Listed(form));
+        Click("_miFilterAll");
+        Click("_miStarredOnly");
+        Assert.Equal(["Vorige maand"], Listed(form));
+        Field<ToolStripDropDownButton>(form, "_btnFilters").DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == Loc.T("Filter.Reset")).PerformClick();
+        Assert.Equal(["Vandaag", "Deze week", "Vorige maand"], Listed(form));
+        Click("_miDateToday");
+        Assert.Equal(["Vandaag"], Listed(form));
+        Click("_miDate7");
+        Assert.Equal(["Vandaag", "Deze week"], Listed(form));
+        form.Close();
+    }
 }
