@@ -218,4 +218,20 @@ public class MainFormTests
         Assert.Equal(["Vandaag", "Deze week"], Listed(form));
         form.Close();
     }
+    [Fact]
+    public void NewItemsPopupLeavesOutFeedsMarkedNoPopup()
+    {
+        using var server = new TestServer(new() { ["/luid"] = Feed("Voor de popup"), ["/stil"] = Feed("Stil bericht") });
+        _store.AddFeed(null, "Luid", server.Url("luid"), null, null, null);
+        _store.SetFeedOptions(_store.AddFeed(null, "Stil", server.Url("stil"), null, null, null).Id, 0, true, null, null);
+        using var form = Open(popups: true);
+        form.Hide();   // in the tray, so not the active window
+
+        RefreshAll(form);
+
+        var popup = Field<PopupForm>(form, "_popup");
+        Assert.Equal(["Voor de popup"], Field<List<ItemRow>>(popup, "_items").Select(r => r.Title));
+        popup.Close();
+        form.Close();
+    }
 }
