@@ -234,4 +234,19 @@ public class MainFormTests
         popup.Close();
         form.Close();
     }
+    [Fact]
+    public void TrayMarkAllReadLeavesNoUnreadItemAndTheBadgeFollows()
+    {
+        var feed = _store.AddFeed(null, "Lokaal", "http://127.0.0.1:9/feed", null, null, null);
+        _store.AddItems(feed.Id, [Item("Een", 0), Item("Twee", 1)]);
+        using var form = Open();
+        var tray = Field<NotifyIcon>(form, "_tray");
+        Assert.Equal(Loc.N("Tray.Tip", 2), tray.Text);
+
+        tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == Loc.T("Tray.MarkAllRead")).PerformClick();
+
+        Assert.Empty(_store.GetUnreadCounts());
+        Assert.Equal(Loc.N("Tray.Tip", 0), tray.Text);
+        form.Close();
+    }
 }
