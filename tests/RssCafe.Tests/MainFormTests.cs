@@ -249,4 +249,27 @@ public class MainFormTests
         Assert.Equal(Loc.N("Tray.Tip", 0), tray.Text);
         form.Close();
     }
+    [Fact]
+    public void DebugReportBehindThePasswordNamesTheVersionAndTheFeeds()
+    {
+        _store.AddFeed(null, "Lokaal", "http://127.0.0.1:9/feed", null, null, null);
+        using var form = Open();
+        var report = "";
+        Answer<PromptForm>(prompt =>
+        {
+            Field<TextBox>(prompt, "_input").Text = "koffie";
+            Answer<DebugForm>(debug =>
+            {
+                report = debug.Controls.Cast<Control>().SelectMany(c => c.Controls.OfType<TextBox>()).Single().Text;
+                debug.Close();
+            });
+            Ok(prompt);
+        });
+
+        Call(form, "ShowDebug");
+
+        Assert.Contains(AppInfo.VersionDisplay, report);
+        Assert.Contains("Lokaal | http://127.0.0.1:9/feed", report);
+        form.Close();
+    }
 }
