@@ -155,6 +155,7 @@ public class MainFormTests
         Assert.Equal(["Eindelijk"], _store.GetItemRows([feed.Id], 10).Select(r => r.Title));
         form.Close();
     }
+
     [Fact]
     public void PropertiesAreStoredAndRefetchedWithTheLoginAndADisabledFeedIsLeftOutOfRefresh()
     {
@@ -193,6 +194,7 @@ public class MainFormTests
         Assert.DoesNotContain("Nieuw", _store.GetItemRows([feed.Id], 10).Select(r => r.Title));
         form.Close();
     }
+
     [Fact]
     public void FiltersListTheReadStarredAndRecentItems()
     {
@@ -218,6 +220,7 @@ public class MainFormTests
         Assert.Equal(["Vandaag", "Deze week"], Listed(form));
         form.Close();
     }
+
     [Fact]
     public void NewItemsPopupLeavesOutFeedsMarkedNoPopup()
     {
@@ -234,6 +237,7 @@ public class MainFormTests
         popup.Close();
         form.Close();
     }
+
     [Fact]
     public void TrayMarkAllReadLeavesNoUnreadItemAndTheBadgeFollows()
     {
@@ -249,6 +253,7 @@ public class MainFormTests
         Assert.Equal(Loc.N("Tray.Tip", 0), tray.Text);
         form.Close();
     }
+
     [Fact]
     public void DebugReportBehindThePasswordNamesTheVersionAndTheFeeds()
     {
