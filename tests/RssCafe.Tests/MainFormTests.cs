@@ -20,7 +20,7 @@ public class MainFormTests
 
     static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, Private)!.GetValue(owner);
 
-    static object? Call(MainForm form, string name, params object[] args) => typeof(MainForm).GetMethod(name, Private)!.Invoke(form, args);
+    static void Call(MainForm form, string name) => typeof(MainForm).GetMethod(name, Private)!.Invoke(form, null);
 
     static void WaitFor(Func<bool> done)
     {
@@ -57,7 +57,9 @@ public class MainFormTests
         {
             if (Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible) is not { } dialog) return;
             timer.Dispose();
-            answer(dialog);
+            // A failing answer cancels the dialog, so the test fails on its asserts instead of hanging on an error dialog.
+            try { answer(dialog); }
+            catch (Exception) { dialog.Close(); }
         };
         timer.Start();
     }
