@@ -29,8 +29,10 @@ public static class FeedFetcher
     /// </summary>
     public static async Task<FetchResult> FetchAsync(HttpClient http, Node feed, CancellationToken ct)
     {
-        if (!Uri.TryCreate(feed.XmlUrl, UriKind.Absolute, out var uri))
+        // HttpClient throws on any scheme but http and https (a "feed://" address, say), so those are refused here.
+        if (!UrlTools.IsHttpUrl(feed.XmlUrl))
             return new FetchResult { ETag = feed.ETag, LastModified = feed.LastModified, Error = "Ongeldig adres: " + feed.XmlUrl };
+        var uri = new Uri(feed.XmlUrl);
 
         using var request = new HttpRequestMessage(HttpMethod.Get, uri);
         if (!string.IsNullOrEmpty(feed.ETag))

@@ -58,4 +58,12 @@ public class FeedFetcherTests
         Assert.False(result.AuthRequired);
         Assert.Contains("500", result.Error);
     }
+
+    [Fact]
+    public async Task AddressThatIsNotHttpGivesErrorInsteadOfThrowing()
+    {
+        var result = await FeedFetcher.FetchAsync(Http, new Node { Kind = NodeKind.Feed, XmlUrl = "feed://127.0.0.1/feed" }, CancellationToken.None);
+        Assert.Null(result.Feed);
+        Assert.StartsWith("Ongeldig adres", result.Error);
+    }
 }
