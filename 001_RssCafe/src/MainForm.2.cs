@@ -147,7 +147,7 @@ internal sealed partial class MainForm : Form
         {
             _statusText.Text = Loc.T("Discover.NotFound");
             // When discovery finds nothing, the typed address is still subscribed, with http:// when it names no scheme.
-            return url.Contains("://") ? url : "http://" + url;
+            return UrlTools.WithScheme(url);
         }
         _statusText.Text = Loc.T("Status.Ready");
 

@@ -25,12 +25,15 @@ public static class UrlTools
     {
         var text = (url ?? "").Trim();
         if (text.Length == 0) return "";
-        if (!text.Contains("://")) text = "http://" + text;
+        text = WithScheme(text);
         if (!Uri.TryCreate(text, UriKind.Absolute, out var uri)) return text.ToLowerInvariant();
         var port = uri.IsDefaultPort ? "" : ":" + uri.Port;
         var path = uri.GetComponents(UriComponents.PathAndQuery, UriFormat.UriEscaped).TrimEnd('/');
         return uri.Scheme.ToLowerInvariant() + "://" + uri.Host.ToLowerInvariant() + port + path;
     }
+
+    /// <summary>The address with "http://" put before it when it names no scheme.</summary>
+    public static string WithScheme(string url) => url.Contains("://") ? url : "http://" + url;
 
     /// <summary>True for an absolute http or https address.</summary>
     public static bool IsHttpUrl([NotNullWhen(true)] string? url) =>
