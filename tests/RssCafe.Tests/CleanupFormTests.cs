@@ -22,11 +22,7 @@ public class CleanupFormTests
         foreach (var text in new[] { "1", "10" })
         {
             days.Text = text;
-            for (var wait = DateTime.UtcNow.AddSeconds(5); Counted() != double.Parse(text) && DateTime.UtcNow < wait;)
-            {
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
+            MainFormTests.WaitFor(() => Counted() == double.Parse(text));
         }
 
         Assert.Equal(10, Counted());

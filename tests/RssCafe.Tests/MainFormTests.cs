@@ -22,7 +22,7 @@ public class MainFormTests
 
     static void Call(MainForm form, string name) => typeof(MainForm).GetMethod(name, Private)!.Invoke(form, null);
 
-    static void WaitFor(Func<bool> done)
+    internal static void WaitFor(Func<bool> done)
     {
         for (var wait = DateTime.UtcNow.AddSeconds(15); !done() && DateTime.UtcNow < wait;)
         {
