@@ -189,7 +189,7 @@ internal sealed class LightArticleView : ScrollableControl
                 bmp = Decode(data);
             }
             catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException
-                                            or OperationCanceledException or InvalidOperationException)
+                                            or OperationCanceledException or InvalidOperationException or UriFormatException)
             {
                 // An exception caused by cancellation ends the loop. Any other listed failure only
                 // skips this URL.

@@ -127,7 +127,7 @@ internal sealed partial class MainForm : Form
         if (dlg.ParentId is int p) expanded.Add(p);
         ReloadTree(node.Id, expanded, true);
 
-        await RefreshAsync([node], resetGlobalClock: true);
+        await RefreshAsync([node], resetGlobalClock: false);
     }
 
     /// <summary>
@@ -214,7 +214,7 @@ internal sealed partial class MainForm : Form
             // ReloadTree replaces the node objects, so the refreshed copy with the saved URL and
             // credentials is used for the refetch.
             var fresh = _nodes.FirstOrDefault(n => n.Id == node.Id);
-            if (fresh is not null) await RefreshAsync([fresh], resetGlobalClock: true);
+            if (fresh is not null) await RefreshAsync([fresh], resetGlobalClock: false);
         }
     }
 
@@ -370,7 +370,7 @@ internal sealed partial class MainForm : Form
         var ids = retry.Select(f => f.Id).ToHashSet();
         // Nodes are looked up again after the reload, so the refresh uses the node objects that
         // hold the new credentials.
-        await RefreshAsync(_nodes.Where(n => ids.Contains(n.Id)).ToList());
+        await RefreshAsync(_nodes.Where(n => ids.Contains(n.Id)).ToList(), resetGlobalClock: false);
     }
 
     /// <summary>Checks which feeds are due for an automatic refresh and refreshes them.</summary>

@@ -461,8 +461,8 @@ sealed class ThemePreview : Control
             ? new[] { "Alles", "Ongelezen", "Gelezen", "Vandaag", "Laatste 7 dagen" }
             : new[] { "Thema's…", "Instellingen…" };
         // Without filters the popup hangs under the Extra title, found by measuring the three
-        // titles before it.
-        int popW = _base.Height * 9, x = extra ? filter.X : r.X + 6 + TextRenderer.MeasureText("Bestand Bewerken Beeld", _base).Width;
+        // titles before it with the menu bar's 12 pixels of padding each.
+        int popW = _base.Height * 9, x = extra ? filter.X : r.X + 6 + new[] { "Bestand", "Bewerken", "Beeld" }.Sum(t => TextRenderer.MeasureText(t, _base).Width + 12);
         int y = extra ? r.Y + barH + toolH - 2 : r.Y + barH;
         var pop = new Rectangle(Math.Min(x, Math.Max(r.X, r.Right - popW - 4)), y, popW, items.Length * (_base.Height + 10) + 6);
         Fill(pop, Col("Bar.Back")); Frame(pop, Col("Bar.Border"));
