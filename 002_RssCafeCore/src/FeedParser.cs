@@ -88,6 +88,9 @@ public static class FeedParser
     /// </summary>
     private static readonly Regex Spaces = new(@"\s+", RegexOptions.Compiled);
 
+    // The XML declaration at the start of a document, with any white space before it.
+    private static readonly Regex Declaration = new(@"^\s*<\?xml\b[^>]*\?>", RegexOptions.Compiled);
+
     /// <summary>
     /// RFC 822 allows text notations for time zones ("GMT", "EST", "PDT", …); .NET reads them only
     /// sometimes. Here they get the matching figure — otherwise the item is left dateless.
@@ -110,9 +113,9 @@ public static class FeedParser
     /// </summary>
     public static ParsedFeed Parse(string xml, Uri? baseUri = null)
     {
-        // Encoded as UTF-8 so the string path shares the byte path; an encoding declaration that
-        // says otherwise could make XmlReader misread non-ASCII text.
-        return Parse(Encoding.UTF8.GetBytes(xml), baseUri);
+        // Encoded as UTF-8 so the string path shares the byte path; the declaration is dropped,
+        // since an encoding it names would make XmlReader misread non-ASCII text.
+        return Parse(Encoding.UTF8.GetBytes(Declaration.Replace(xml, "")), baseUri);
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using System.Text;
 using RssCafe.Core;
 using Xunit;
 
@@ -24,6 +25,9 @@ public class FeedParserTests
         Assert.Equal(new DateTime(2003, 6, 12, 5, 15, 0, DateTimeKind.Utc), feed.Items[1].PublishedUtc);
         // Without a guid the link identifies the item.
         Assert.Equal("http://cafe.example/berichten/bonen", feed.Items[1].Guid);
+        // Already decoded text keeps its accents whatever encoding its declaration names.
+        var text = Encoding.GetEncoding("ISO-8859-1").GetString(Data("rss2-latin1.xml"));
+        Assert.Equal("Crème brûlée op de kaart", FeedParser.Parse(text).Items[0].Title);
     }
 
     [Fact]
