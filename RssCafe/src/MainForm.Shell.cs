@@ -203,7 +203,7 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>
-    /// Shows a popup, replacing the previous one of its kind. The update notice (MainForm.3) is the
+    /// Shows a popup, replacing the previous one of its kind. The update notice (MainForm.Tools) is the
     /// only caller passing a single row with Id 0; a notice row passes <paramref name="isNotice"/>.
     /// </summary>
     void ShowPopup(List<ItemRow> items, int total, Action onMarkAll, Action<ItemRow> onClick, bool isNotice = false, string clickLine = "")

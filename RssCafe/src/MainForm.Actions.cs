@@ -4,7 +4,7 @@ using RssCafe.Core;
 namespace RssCafe;
 
 /// <summary>
-/// Application shell: main form, navigation, list and reader.
+/// Feed and item actions: copy, mark read, new, properties, rename, delete, refresh, spinner and site icons.
 /// </summary>
 internal sealed partial class MainForm : Form
 {
