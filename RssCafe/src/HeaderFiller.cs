@@ -76,7 +76,7 @@ internal sealed class HeaderFiller : NativeWindow
         for (int i = 0; i < count; i++)
         {
             Rect r = default;
-            SendMessage(Handle, HdmGetItemRect, (IntPtr)i, ref r);
+            SendMessage(Handle, HdmGetItemRect, i, ref r);
             if (r.Right > last.Right) last = r;
         }
         if (last.Right >= header.Right) return;            // header full, nothing to fill

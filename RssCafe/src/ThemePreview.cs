@@ -274,20 +274,20 @@ sealed class ThemePreview : Control
         }
         if (kind == "Tool.MarkRead")
         {
-            var bar2 = new Rectangle(r.X, bar.Bottom, r.Width, Math.Max(34, _base.Height * 2 + 4));
-            Fill(bar2, Col("Bar.Back")); Line(bar2.X, bar2.Bottom - 1, bar2.Right, bar2.Bottom - 1, Col("Bar.Border"));
+            var toolbar = new Rectangle(r.X, bar.Bottom, r.Width, Math.Max(34, _base.Height * 2 + 4));
+            Fill(toolbar, Col("Bar.Back")); Line(toolbar.X, toolbar.Bottom - 1, toolbar.Right, toolbar.Bottom - 1, Col("Bar.Border"));
             string label = Loc.T("Tool.MarkRead").Replace("&", "");
-            int size = Math.Max(12, bar2.Height - 14);
+            int size = Math.Max(12, toolbar.Height - 14);
             int width = size + TextRenderer.MeasureText(label, _base).Width + 40;
-            var button = new Rectangle(bar2.X + 8, bar2.Y + 3, width, bar2.Height - 6);
+            var button = new Rectangle(toolbar.X + 8, toolbar.Y + 3, width, toolbar.Height - 6);
             Fill(button, Col("Bar.Hover")); Frame(button, Col("Bar.Border"));
-            Icon("Tool.MarkRead", new Rectangle(button.X + 6, bar2.Y + (bar2.Height - size) / 2, size, size));
+            Icon("Tool.MarkRead", new Rectangle(button.X + 6, toolbar.Y + (toolbar.Height - size) / 2, size, size));
             Txt(label, _base, new Rectangle(button.X + size + 12, button.Y, button.Width - size - 30, button.Height), Col("Bar.Text"));
             Txt("▾", _base, new Rectangle(button.Right - 18, button.Y, 14, button.Height), Col("Bar.Text"));
-            Fill(new Rectangle(r.X, bar2.Bottom, r.Width, r.Bottom - bar2.Bottom), Col("Window.Back"));
+            Fill(new Rectangle(r.X, toolbar.Bottom, r.Width, r.Bottom - toolbar.Bottom), Col("Window.Back"));
             // The dropdown hangs from the button's left edge, overlapping the toolbar's bottom
             // border line by one pixel.
-            return new Point(button.X, bar2.Bottom - 1);
+            return new Point(button.X, toolbar.Bottom - 1);
         }
         int taskbar = Math.Max(30, _base.Height + 14);
         var strip = new Rectangle(r.X, r.Bottom - taskbar, r.Width, taskbar);
@@ -425,14 +425,14 @@ sealed class ThemePreview : Control
     {
         Fill(r, Col("Window.Back"));
         _g.SetClip(r);
-        int m = 10, pad = r.Width - m * 2;
+        int m = 10, textW = r.Width - m * 2;
         int y = r.Y + 8;
         int titleH = _bold.Height + 4;
-        Txt("Gemeente past parkeerbeleid aan", _bold, new Rectangle(r.X + m, y, pad, titleH), Col("View.Title"));
+        Txt("Gemeente past parkeerbeleid aan", _bold, new Rectangle(r.X + m, y, textW, titleH), Col("View.Title"));
         y += titleH;
-        Txt("NU.nl · vandaag 09:30", _small, new Rectangle(r.X + m, y, pad, _small.Height + 4), Col("Window.Muted"));
+        Txt("NU.nl · vandaag 09:30", _small, new Rectangle(r.X + m, y, textW, _small.Height + 4), Col("Window.Muted"));
         y += _small.Height + 6;
-        Line(r.X + m, y, r.X + m + pad, y, Col("View.Rule"));
+        Line(r.X + m, y, r.X + m + textW, y, Col("View.Rule"));
         y += 6;
         int bodyH = r.Bottom - y - 4;
         // The body is drawn only if at least one line of text still fits.
@@ -442,7 +442,7 @@ sealed class ThemePreview : Control
                 "De gemeenteraad heeft besloten het parkeerbeleid in het centrum aan te passen. " +
                 "Dit is een voorbeeldtekst om het thema te beoordelen. Zo zie je direct hoe de titel, " +
                 "de gewone tekst, de metagegevens en de scheidingslijn eruitzien.",
-                _base, new Rectangle(r.X + m, y, pad, bodyH), Col("Window.Text"),
+                _base, new Rectangle(r.X + m, y, textW, bodyH), Col("Window.Text"),
                 TextFormatFlags.NoPadding | TextFormatFlags.WordBreak);
         }
         _g.SetClip(new Rectangle(0, 0, Width, Height));
@@ -450,20 +450,20 @@ sealed class ThemePreview : Control
 
     void DrawBars(Rectangle r)
     {
-        bool extra = _mode == PreviewMode.BarsFilters;
+        bool filtersOpen = _mode == PreviewMode.BarsFilters;
         int barH = _base.Height + 8, toolH = Math.Max(34, _base.Height * 2 + 4), statH = _small.Height + 10;
         // The Extra menu is drawn open only when the filter dropdown is not the one being shown.
-        DrawMenuBar(new Rectangle(r.X, r.Y, r.Width, barH), extra is false);
+        DrawMenuBar(new Rectangle(r.X, r.Y, r.Width, barH), filtersOpen is false);
         var filter = DrawToolbar(new Rectangle(r.X, r.Y + barH, r.Width, toolH));
         int body = r.Y + barH + toolH;
         Fill(new Rectangle(r.X, body, r.Width, r.Height - barH - toolH), Col("Window.Back"));
-        string[] items = extra
+        string[] items = filtersOpen
             ? new[] { "Alles", "Ongelezen", "Gelezen", "Vandaag", "Laatste 7 dagen" }
             : new[] { "Thema's…", "Instellingen…" };
         // Without filters the popup hangs under the Extra title, found by measuring the three
         // titles before it with the menu bar's 12 pixels of padding each.
-        int popW = _base.Height * 9, x = extra ? filter.X : r.X + 6 + new[] { "Bestand", "Bewerken", "Beeld" }.Sum(t => TextRenderer.MeasureText(t, _base).Width + 12);
-        int y = extra ? r.Y + barH + toolH - 2 : r.Y + barH;
+        int popW = _base.Height * 9, x = filtersOpen ? filter.X : r.X + 6 + new[] { "Bestand", "Bewerken", "Beeld" }.Sum(t => TextRenderer.MeasureText(t, _base).Width + 12);
+        int y = filtersOpen ? r.Y + barH + toolH - 2 : r.Y + barH;
         var pop = new Rectangle(Math.Min(x, Math.Max(r.X, r.Right - popW - 4)), y, popW, items.Length * (_base.Height + 10) + 6);
         Fill(pop, Col("Bar.Back")); Frame(pop, Col("Bar.Border"));
         int yy = pop.Y + 3;
@@ -471,7 +471,7 @@ sealed class ThemePreview : Control
         {
             var row = new Rectangle(pop.X + 2, yy, pop.Width - 4, _base.Height + 10);
             // The second filter item or the first Extra item is shown hovered.
-            if (i == (extra ? 1 : 0)) Fill(row, Col("Bar.Hover"));
+            if (i == (filtersOpen ? 1 : 0)) Fill(row, Col("Bar.Hover"));
             Txt(items[i], _base, new Rectangle(row.X + 10, row.Y, row.Width - 12, row.Height), Col("Bar.Text"));
             yy += row.Height;
         }
