@@ -100,5 +100,5 @@ public static class UpdateProtocol
         && name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>True when the file's first two bytes are those of a Windows program ("MZ").</summary>
-    public static bool LooksLikeExecutable(byte[] head) => head.Length >= 2 && head[0] == (byte)'M' && head[1] == (byte)'Z';
+    public static bool LooksLikeExecutable(byte[] head) => head.Length >= 2 && head[0] == 'M' && head[1] == 'Z';
 }
