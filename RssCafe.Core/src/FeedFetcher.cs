@@ -77,8 +77,7 @@ public static class FeedFetcher
         catch (Exception ex) when (ex is HttpRequestException or FeedParseException or OperationCanceledException or IOException)
         {
             // A timeout shows up as a cancellation that nobody asked for.
-            var text = ex is OperationCanceledException ? "Time-out." : ex.Message;
-            return new FetchResult { ETag = feed.ETag, LastModified = feed.LastModified, Error = text };
+            return new FetchResult { ETag = feed.ETag, LastModified = feed.LastModified, Error = ex is OperationCanceledException ? "Time-out." : ex.Message };
         }
     }
 }

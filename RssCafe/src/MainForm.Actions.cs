@@ -414,7 +414,7 @@ internal sealed partial class MainForm : Form
         var px = S(16);
         var held = DateTime.UtcNow < _spinHoldUntil;
         var barText = ThemeManager.Color("Bar.Text", SystemColors.ControlText);
-        var dim = ThemeManager.Color("Status.Spin", barText);
+        var spinColor = ThemeManager.Color("Status.Spin", barText);
         Bitmap img;
         if (held || (_refreshing && _spinHover))
         {
@@ -434,9 +434,9 @@ internal sealed partial class MainForm : Form
                 if (_refreshing) themed.Dispose();
             }
             else if (_refreshing)
-                img = SpinnerIcons.Arrow(px, _spinAngle, dim);
+                img = SpinnerIcons.Arrow(px, _spinAngle, spinColor);
             else
-                img = SpinnerIcons.Arrow(px, 45, Color.FromArgb(110, dim));
+                img = SpinnerIcons.Arrow(px, 45, Color.FromArgb(110, spinColor));
         }
 
         var old = _statusSpin.Image;
@@ -564,17 +564,17 @@ internal sealed partial class MainForm : Form
 
     private void UpdateRefreshButton()
     {
-        var icon = S(24);
+        var iconPx = S(24);
         var font = _toolbar.Font;
         int Measure(string key) { return TextRenderer.MeasureText(Loc.T(key), font).Width; }
         _btnRefresh.AutoSize = true;
-        SetButtonImage(_btnRefresh, _refreshing ? IconFactory.ToolStop(icon) : IconFactory.ToolRefresh(icon));
+        SetButtonImage(_btnRefresh, _refreshing ? IconFactory.ToolStop(iconPx) : IconFactory.ToolRefresh(iconPx));
         _btnRefresh.Text = Loc.T(_refreshing ? "Tool.Stop" : "Tool.Refresh");
         _btnRefresh.ToolTipText = _refreshing ? Loc.T("Status.StopTip") : "";
         // AutoSize grows a button to its text, which differs between the two states.
         // Pin the width to the wider of the refresh/stop states, so the toolbar
         // layout never shifts while a refresh is running.
-        var w = Math.Max(Measure("Tool.Refresh"), Measure("Tool.Stop")) + icon + S(14);
+        var w = Math.Max(Measure("Tool.Refresh"), Measure("Tool.Stop")) + iconPx + S(14);
         _btnRefresh.AutoSize = false;
         _btnRefresh.Width = w;
         _toolbar.PerformLayout(); // Mono does not lay the strip out again after a Width change

@@ -8,13 +8,13 @@ internal sealed partial class MainForm : Form
     {
         // The alert is hidden when there are no errors; icon and text are refreshed only while it
         // is visible.
-        bool has = _lastErrors.Count > 0;
-        _statusAlert.Visible = has;
+        bool hasErrors = _lastErrors.Count > 0;
+        _statusAlert.Visible = hasErrors;
         // Horizontal margins scale with DPI through S, while the vertical ones stay fixed pixel
         // values.
         _statusAlert.Margin = new Padding(S(8), 3, S(8), 2);
         _statusAlert.AutoSize = true;
-        if (has)
+        if (hasErrors)
         {
             int icoPx = S(16);
             var old = _statusAlert.Image;

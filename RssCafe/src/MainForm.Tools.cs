@@ -233,8 +233,7 @@ internal sealed partial class MainForm : Form
             SortDateUtc = DateTime.UtcNow,
         };
 
-        var visible = Visible;
-        ErrorLog.WriteText("Updatemelding getoond (hoofdvenster zichtbaar: " + visible + ")");
+        ErrorLog.WriteText("Updatemelding getoond (hoofdvenster zichtbaar: " + Visible + ")");
         ShowPopup([item], 1, () => { }, onClick: _ =>
         {
             ErrorLog.WriteText("Updatemelding aangeklikt: updatevenster geopend");
@@ -367,14 +366,14 @@ internal sealed partial class MainForm : Form
         var windowBack = Get("Window.Back") ?? SystemColors.Window;
         var windowText = Get("Window.Text") ?? SystemColors.WindowText;
         var windowMuted = Get("Window.Muted") ?? SystemColors.GrayText;
-        var retainedWindowRule = Get("Window.Rule") ?? SystemColors.ControlDark;
+        var windowRule = Get("Window.Rule") ?? SystemColors.ControlDark;
         var barBack = Get("Bar.Back") ?? SystemColors.Control;
         var barText = Get("Bar.Text") ?? SystemColors.ControlText;
         // Bar.Back ingesteld: volledig thema-eigen balkrenderer incl. uitvouwlijsten.
         if (Get("Bar.Back") is not null)
         {
             var barHover = Get("Bar.Hover") ?? barBack;
-            var barBorder = Get("Bar.Border") ?? retainedWindowRule;
+            var barBorder = Get("Bar.Border") ?? windowRule;
             ToolStripManager.Renderer = new ThemedRenderer(new ThemeColorTable(barBack, barHover, barBorder), barText, windowMuted);
         }
         else
@@ -394,7 +393,7 @@ internal sealed partial class MainForm : Form
         _splitRight.BackColor = Get("Window.Rule") ?? barBack;
         _tree.BackColor = windowBack;
         _tree.ForeColor = Get("Tree.Text") ?? windowText;
-        _tree.LineColor = retainedWindowRule;
+        _tree.LineColor = windowRule;
         _list.BackColor = windowBack;
         _list.ForeColor = Get("List.Text") ?? windowText;
         ApplyThemeFonts(); // na ForeColor/BackColor
@@ -405,7 +404,7 @@ internal sealed partial class MainForm : Form
         _openLink.ActiveLinkColor = _openLink.LinkColor;
         if (_openLink.Parent is not null)
             _openLink.Parent.BackColor = windowBack;
-        _view.ApplyColors(windowBack, windowText, windowMuted, Get("View.Rule") ?? retainedWindowRule, Get("View.Title") ?? windowText);
+        _view.ApplyColors(windowBack, windowText, windowMuted, Get("View.Rule") ?? windowRule, Get("View.Title") ?? windowText);
         _searchBox.BackColor = windowBack;
         _searchBox.ForeColor = windowText;
         _searchScope.BackColor = windowBack;
