@@ -3,7 +3,7 @@ namespace RssCafe.Core;
 /// <summary>All counters and outcomes of one refresh run.</summary>
 public sealed class RefreshSummary
 {
-    /// <summary>How many feeds were checked (excluding the ones on rust).</summary>
+    /// <summary>How many feeds were checked (excluding the disabled ones).</summary>
     public int FeedsChecked { get; set; }
 
     /// <summary>How many new items were added across all feeds.</summary>
@@ -22,7 +22,7 @@ public sealed class RefreshProgress
     /// <summary>How many feeds are done.</summary>
     public int Done { get; init; }
 
-    /// <summary>Total number of feeds (excluding the ones on rust).</summary>
+    /// <summary>Total number of feeds (excluding the disabled ones).</summary>
     public int Total { get; init; }
 
     /// <summary>Title of the feed that was just done (for the status line).</summary>
@@ -50,13 +50,13 @@ public sealed class FeedRefresher
     }
 
     /// <summary>
-    /// Refreshes all <paramref name="feeds"/> (the ones on rust are skipped). New items end up in the
+    /// Refreshes all <paramref name="feeds"/> (the disabled ones are skipped). New items end up in the
     /// store; on error only the fetch state is recorded. Returns the run summary.
     /// </summary>
     public async Task<RefreshSummary> RefreshAsync(
         IReadOnlyList<Node> feeds, IProgress<RefreshProgress>? progress, CancellationToken ct)
     {
-        // Feeds on rust are not asked.
+        // Disabled feeds are not asked.
         feeds = feeds.Where(f => !f.Disabled).ToList();
 
         var summary = new RefreshSummary();

@@ -28,8 +28,8 @@ internal sealed class FeedPropertiesForm : Form
     /// <summary>Minutes between automatic refreshes; 0 uses the global interval.</summary>
     public int RefreshMinutes => (int)UiKit.TypedValue(_minutes);
     public bool NoPopup => _noPopup.Checked;
-    public string? IgnoreWords => Blank(_ignore.Text);
-    public string? StarWords => Blank(_star.Text);
+    public string? IgnoreWords => NullIfBlank(_ignore.Text);
+    public string? StarWords => NullIfBlank(_star.Text);
 
     /// <summary>True when the icon was fetched, chosen or cleared.</summary>
     public bool IconChanged { get; private set; }
@@ -121,5 +121,5 @@ internal sealed class FeedPropertiesForm : Form
     private static TextBox WordBox() =>
         new() { Multiline = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical, Height = 46 };
 
-    private static string? Blank(string text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
+    private static string? NullIfBlank(string text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
 }
