@@ -95,7 +95,7 @@ internal static class IconFactory
         int width = d[best] == 0 ? 256 : d[best], height = d[best + 1] == 0 ? 256 : d[best + 1];
         int size = BitConverter.ToInt32(d, best + 8), offset = BitConverter.ToInt32(d, best + 12);
         // A frame stored as PNG is a complete PNG file inside the icon.
-        if (offset >= 0 && offset + 8 <= d.Length && d[offset] == 0x89 && d[offset + 1] == (byte)'P' && d[offset + 2] == (byte)'N' && d[offset + 3] == (byte)'G')
+        if (offset >= 0 && offset + 8 <= d.Length && d[offset] == 0x89 && d[offset + 1] == 'P' && d[offset + 2] == 'N' && d[offset + 3] == 'G')
         {
             using var png = Image.FromStream(new MemoryStream(d, offset, Math.Min(size, d.Length - offset)));
             return new Bitmap(png);

@@ -276,8 +276,7 @@ internal sealed class LightArticleView : ScrollableControl
                 return s;
             }
 
-            var h0 = new HtmlBlock { Kind = BlockKind.Heading1 };
-            WrapText(h0, _content.Title, _h1, _title, 0, 4);
+            WrapText(new HtmlBlock { Kind = BlockKind.Heading1 }, _content.Title, _h1, _title, 0, 4);
             if (_content.Meta.Length > 0)
             {
                 // The author's own icon becomes the tile's concrete head; without
@@ -286,25 +285,25 @@ internal sealed class LightArticleView : ScrollableControl
                 {
                     // The icon is 20 px at 96 DPI and scales with it. For example, it becomes 30
                     // px at 144 DPI, with a 6 px gap to the text.
-                    int icon = (int)Math.Round(20.0 * DeviceDpi / 96.0);
-                    int metaIndent = icon + 6;
+                    int iconPx = (int)Math.Round(20.0 * DeviceDpi / 96.0);
+                    int metaIndent = iconPx + 6;
                     int headerTop = y;
                     WrapText(new HtmlBlock { Kind = BlockKind.Paragraph },
                         _content.Meta, _small, _muted, metaIndent, 0);
                     // WrapText has just appended exactly one entry, so the last entry is the meta
                     // text laid out above.
-                    var text = _entries[^1];
+                    var metaEntry = _entries[^1];
                     int headerHeight = y - headerTop;
-                    int tile = Math.Max(icon, headerHeight);
+                    int tile = Math.Max(iconPx, headerHeight);
                     // When the icon is taller than the meta text, the text block and every
                     // fragment move down by half the difference so both are centred on one tile.
                     // For example, icon 20 and text 14 give tile 20 and drop 3.
                     int drop = (tile - headerHeight) / 2;
                     if (drop > 0)
                     {
-                        text.Bounds = new Rectangle(text.Bounds.X, text.Bounds.Y + drop,
-                            text.Bounds.Width, text.Bounds.Height);
-                        foreach (var f in text.Fragments!)
+                        metaEntry.Bounds = new Rectangle(metaEntry.Bounds.X, metaEntry.Bounds.Y + drop,
+                            metaEntry.Bounds.Width, metaEntry.Bounds.Height);
+                        foreach (var f in metaEntry.Fragments!)
                             f.Bounds = new Rectangle(f.Bounds.X, f.Bounds.Y + drop,
                                 f.Bounds.Width, f.Bounds.Height);
                     }
@@ -312,7 +311,7 @@ internal sealed class LightArticleView : ScrollableControl
                     {
                         Block = new HtmlBlock { Kind = BlockKind.Image },
                         IsMetaIcon = true,
-                        Bounds = new Rectangle(Pad, headerTop + (tile - icon) / 2, icon, icon)
+                        Bounds = new Rectangle(Pad, headerTop + (tile - iconPx) / 2, iconPx, iconPx)
                     });
                     // Layout resumes below the taller of icon and text, never below the text
                     // alone, so the next block cannot overlap the icon.
